@@ -1,0 +1,41 @@
+using System;
+using System.IO;
+using McfSdkLib.Models.Enums;
+
+namespace McfSdkLib.Session.IO
+{
+    public class FileTransferRequestReceivedEventArgs
+    {
+        public string SenderDeviceId { get; internal set; }
+        public int FileId { get; internal set; }
+        public byte[] FileInfo { get; internal set; }
+        private readonly Action<bool, FileTransferRequestReceivedEventArgs> ResponseCallback;
+
+        internal int PeerFileId { get; set; }
+
+        internal long FileSize { get; set; }
+
+        internal Stream FileStream { get; set; }
+
+        internal FileTransferRequestReceivedEventArgs(Action<bool, FileTransferRequestReceivedEventArgs> responseCallback)
+        {
+            ResponseCallback = responseCallback;
+        }
+
+        public int ResponseFileTransferRequest(bool confirm, Stream outputStream)
+        {
+            var returnValue = ErrorCode.Success;
+
+            if (confirm && outputStream == null)
+            {
+                returnValue = ErrorCode.SessionIllegalArgumentError;
+            }
+
+            FileStream = outputStream;
+
+            ResponseCallback(confirm, this);
+
+            return (int)returnValue;
+        }
+    }
+}

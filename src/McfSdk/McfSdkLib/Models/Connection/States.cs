@@ -1,0 +1,9 @@
+namespace McfSdkLib.Models.Connection
+{
+    public enum PreConnectionStatus
+    {
+        Connected = 1,
+        Connecting,
+        Disconnected
+    }
+}

@@ -1,0 +1,10 @@
+using McfSdkLib.Models.Enums;
+using System;
+
+namespace McfSdkLib.Models
+{
+    public class CoreResultEventArgs : EventArgs
+    {
+        public CoreResult CoreResult { get; set; }
+    }
+}

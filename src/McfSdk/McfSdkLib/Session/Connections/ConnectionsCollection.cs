@@ -1,0 +1,44 @@
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
+using McfSdkLib.Models.Policy;
+
+namespace McfSdkLib.Session.Connections
+{
+    internal class ConnectionsCollection : ConcurrentDictionary<string, Connection>
+    {
+        internal List<Connection> OrderedConnections { get; private set; } = new List<Connection>();
+
+        public new bool TryAdd(string key, Connection value) {
+            lock (OrderedConnections) {
+                OrderedConnections.Add(value);
+            }
+            return base.TryAdd(key, value);
+        }
+
+        public new bool TryRemove(string key, out Connection value) {
+            var iRes = base.TryRemove(key, out value);
+            lock (OrderedConnections) {
+                OrderedConnections.Remove(value);
+            }
+            return iRes;
+        }
+
+        internal WifiNetworkInterface ConnectedWifiInterface => GetConnectedOrDefault()?.SelectedWifiInterface ??
+                                                                WifiNetworkInterface.Invalid;
+
+        internal NetworkTopology ConnectedTopology => GetConnectedOrDefault()?.SelectedNetworkTopology ??
+                                                      NetworkTopology.NotSelected;
+
+        internal NetworkTopology GetNetworkTopology(string deviceId)
+        {
+            return !TryGetValue(deviceId, out var connection) ?
+                       NetworkTopology.NotSelected : connection.SelectedNetworkTopology;
+        }
+
+        private Connection GetConnectedOrDefault()
+        {
+            return this.FirstOrDefault(connection => connection.Value.IsConnected()).Value;
+        }
+    }
+}

@@ -1,0 +1,39 @@
+using System.Runtime.InteropServices;
+using System;
+using System.IO;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices.ComTypes;
+
+namespace McfSdkLib.Stream.Frames
+{
+    internal class DecodedVideoFrame : IDecodedVideoFrame
+    {
+        public DateTime TimeReceived { get; private set; }
+
+        private IntPtr dataPointer;
+
+        private int length;
+
+        public DecodedVideoFrame(System.IntPtr dataPointer, int length)
+        {
+            this.dataPointer = dataPointer;
+            this.length = length;
+            this.TimeReceived = DateTime.Now;
+        }
+
+        public byte[] GetByteArray()
+        {
+            var bytes = new byte[length];
+            Marshal.Copy(dataPointer, bytes, 0, length);
+            return bytes;
+        }
+
+        public void WriteDataTo(IntPtr buffer)
+        {
+            CopyMemory(buffer, dataPointer, (uint)length);
+        }
+
+        [DllImport("kernel32.dll", EntryPoint = "RtlMoveMemory")]
+        private static extern void CopyMemory(IntPtr dest, IntPtr src, uint count);
+    }
+}

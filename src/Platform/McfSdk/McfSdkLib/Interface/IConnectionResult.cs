@@ -1,0 +1,8 @@
+namespace McfSdkLib.Interface
+{
+    public interface IConnectionResult
+    {
+        int Error { get; }
+        IConnection Connection { get; }
+    }
+}

@@ -1,0 +1,11 @@
+namespace McfSdkLib.Models.Enums
+{
+    /// <summary>
+    /// Continuity - Status
+    /// </summary>
+    public enum ConnectivityStatus
+    {
+        On,
+        Off,
+    }
+}

@@ -1,0 +1,8 @@
+namespace McfSdkLib.Models.Enums
+{
+    public enum EncryptOption
+    {
+        EncryptEnabled = 0,
+        EncryptDisabled = 1
+    }
+}
