@@ -5,7 +5,6 @@ using McfSdkLib.Models.Enums;
 using McfSdkLib.Models.Policy;
 using McfSdkLib.Session.Connections;
 using McfSdkLib.Session.Connections.Sockets;
-using McfSdkLib.Session.Connections.Messages;
 
 namespace McfSdkLib.Session
 {

@@ -5,7 +5,6 @@ namespace McfSdkLib.Session.Connections
     using global::McfSdkLib.Models.Enums;
     using global::McfSdkLib.Session.Configuration;
     using global::McfSdkLib.Session.Helpers;
-    using global::McfSdkLib.Session.Inbox.Handlers;
     using global::McfSdkLib.Session.Packet.PeerList;
     using McfSdkLib.Session.Connections.States;
     using McfSdkLib.Support;
@@ -143,7 +142,7 @@ namespace McfSdkLib.Session.Connections
 
         private Connection CreateGuestConnection(Device device, PeerInformation peer)
         {
-            var guestConnection = new Connection(device, this.SessionContext, isHostConnection: false);
+            var guestConnection = new Connection(device, this.SessionContext, withAHost: false);
 
             bool isParseSuccess = IPAddress.TryParse(peer.Ip, out IPAddress ipAddress);
             guestConnection.Context.EndPoint = isParseSuccess ? new IPEndPoint(ipAddress, peer.TcpPort) : null;

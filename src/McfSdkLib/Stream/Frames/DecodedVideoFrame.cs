@@ -28,12 +28,9 @@ namespace McfSdkLib.Stream.Frames
             return bytes;
         }
 
-        public void WriteDataTo(IntPtr buffer)
+        public unsafe void WriteDataTo(IntPtr buffer)
         {
-            CopyMemory(buffer, dataPointer, (uint)length);
+            Buffer.MemoryCopy((void*)dataPointer, (void*)buffer, length, length);
         }
-
-        [DllImport("kernel32.dll", EntryPoint = "RtlMoveMemory")]
-        private static extern void CopyMemory(IntPtr dest, IntPtr src, uint count);
     }
 }

@@ -4,7 +4,6 @@ using McfSdkLib.Logging;
 using McfSdkLib.Models;
 using McfSdkLib.Models.Enums;
 using McfSdkLib.Models.Events;
-using McfSdkLib.Models.Soft;
 using McfSdkLib.Session;
 using McfSdkLib.Session.Connections;
 using McfSdkLib.Session.Connections.Packets;

@@ -45,7 +45,7 @@ namespace McfSdkLib.Session.Connections
         /// <summary>
         /// 接続先端末とWIFIを介して通信するときに使用するネットワークインターフェイス
         /// </summary>
-        internal WifiNetworkInterface SelectedWifiInterface { get; private set; } = null;
+        internal WifiNetworkInterface SelectedWifiInterface { get; private set; } = WifiNetworkInterface.Invalid;
 
         /// <summary>
         /// 選択済みのネットワークトポロジー

@@ -15,14 +15,14 @@ namespace McfSdkLib.Session.IO
 
         internal long FileSize { get; set; }
 
-        internal Stream FileStream { get; set; }
+        internal System.IO.Stream FileStream { get; set; }
 
         internal FileTransferRequestReceivedEventArgs(Action<bool, FileTransferRequestReceivedEventArgs> responseCallback)
         {
             ResponseCallback = responseCallback;
         }
 
-        public int ResponseFileTransferRequest(bool confirm, Stream outputStream)
+        public int ResponseFileTransferRequest(bool confirm, System.IO.Stream outputStream)
         {
             var returnValue = ErrorCode.Success;
 

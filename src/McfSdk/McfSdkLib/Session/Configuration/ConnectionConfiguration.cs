@@ -1,4 +1,3 @@
-using McfSdkLib.Session.Connections.Authentication.Exceptions;
 
 namespace McfSdkLib.Session.Configuration
 {

@@ -57,7 +57,7 @@ namespace McfSdkLib.Session.Connections
             _fileManager.Close();
         }
 
-        internal Message SendFile(byte[] fileInfo, Stream fileStream,
+        internal Message SendFile(byte[] fileInfo, System.IO.Stream fileStream,
                                   Action<MessageSentEventArgs> messageSentCallback,
                                   LowDelayConnectionSocket LowDelay)
         {

@@ -30,7 +30,7 @@ namespace McfSdkLib.Session.IO.FileTransfer
         }
 
         internal async Task SendFileAsync(
-            int fileId, byte[] fileInfo, Stream stream, TcpClient tcpClient, byte[] sessionKey,
+            int fileId, byte[] fileInfo, System.IO.Stream stream, TcpClient tcpClient, byte[] sessionKey,
             byte[] nonceB, EncryptionType encryptionType, Action<MessageSentEventArgs> messageSentHandler,
             CancellationToken cancellationToken)
         {
@@ -98,7 +98,7 @@ namespace McfSdkLib.Session.IO.FileTransfer
             }
         }
 
-        private void CloseFileStream(int fileId, Stream stream, TcpClient tcpClient, ErrorCode error)
+        private void CloseFileStream(int fileId, System.IO.Stream stream, TcpClient tcpClient, ErrorCode error)
         {
             stream.Dispose();
             if (ActiveClients.Remove(tcpClient))

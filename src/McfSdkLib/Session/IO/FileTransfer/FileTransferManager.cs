@@ -65,7 +65,7 @@ namespace McfSdkLib.Session.IO.FileTransfer
         }
 
         internal async Task SendFileAsync(
-            int fileId, byte[] fileInfo, Stream stream, TcpClient tcpClient, 
+            int fileId, byte[] fileInfo, System.IO.Stream stream, TcpClient tcpClient, 
             byte[] sessionKey, byte[] nonceB, EncryptionType encryptionType,
             Action<MessageSentEventArgs> messageSentHandler, CancellationToken cancellationToken)
         {

@@ -60,7 +60,7 @@ namespace McfSdkLib.Session.Connections
         public event EventHandler<FileTransferRequestReceivedEventArgs> FileTransferRequestReceived;
         internal event EventHandler<PeerStatusChangedEventArgs> PeerStatusChanged;
 
-        internal WifiNetworkInterface SelectedWifiInterface { get; private set; } = null;
+        internal WifiNetworkInterface SelectedWifiInterface { get; private set; } = WifiNetworkInterface.Invalid;
         internal List<Socket> AcceptSockets { get; } = new List<Socket>();
         internal ConnectionState State { get; } = new ConnectionState(PeerState.Disconnected);
         internal NetworkTopology SelectedNetworkTopology { get; private set; } = NetworkTopology.NotSelected;
@@ -557,7 +557,7 @@ namespace McfSdkLib.Session.Connections
                     switch (core.EvaluateCoreInstalled())
                     {
                         case CoreUpdateType.UnableToCheckCoreVersion:
-                        case CoreUpdateType.CoreIsZero:
+                        case CoreUpdateType.CoreNotInstalled:
                             State.RollbackToDisconnectedIfConnecting(
                                 (o, n) => DispatchPeerStatusChanged(o, n, ErrorCode.CoreIsDead)
                             );

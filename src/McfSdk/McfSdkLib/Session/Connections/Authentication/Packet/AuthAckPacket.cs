@@ -1,8 +1,5 @@
-using McfSdkLib.Common.Exceptions;
-using McfSdkLib.Common.Validators;
 using McfSdkLib.Extensions;
 using McfSdkLib.Models.Enums;
-using McfSdkLib.Session.Connections.Authentication.Exceptions;
 using McfSdkLib.Session.Helpers;
 using McfSdkLib.Session.Packet;
 using System.Text.Json.Nodes;

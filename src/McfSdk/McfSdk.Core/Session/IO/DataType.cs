@@ -1,0 +1,7 @@
+namespace McfSdkLib.Session.IO
+{
+    internal enum DataType
+    {
+        Message = 22
+    }
+}

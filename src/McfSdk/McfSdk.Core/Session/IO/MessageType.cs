@@ -1,0 +1,9 @@
+namespace McfSdkLib.Session.IO
+{
+    public enum MessageType
+    {
+        TCP,
+        UDP,
+        UDPNotAckReq
+    }
+}

@@ -1,0 +1,9 @@
+namespace McfSdkLib.Models.Policy
+{
+    public enum NetworkRole
+    {
+        NotSelected,
+        GroupOwner,
+        GroupClient
+    }
+}

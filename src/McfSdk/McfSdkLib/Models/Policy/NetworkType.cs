@@ -1,0 +1,8 @@
+namespace McfSdkLib.Models.Policy
+{
+    public enum NetworkType
+    {
+        Wifi,
+        Bluetooth
+    }
+}

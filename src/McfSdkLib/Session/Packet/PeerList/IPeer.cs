@@ -1,0 +1,7 @@
+namespace McfSdkLib.Session.Packet.PeerList
+{
+    internal interface IPeer
+    {
+        string BluetoothMacAddress { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+namespace McfSdkLib.Models.Enums
+{
+    public enum McfCoreStatus
+    {
+        NotInstalled,
+        Down,
+        Running
+    }
+}

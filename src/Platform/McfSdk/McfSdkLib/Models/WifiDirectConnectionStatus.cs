@@ -1,0 +1,8 @@
+namespace McfSdkLib.Models.Enums
+{
+    public enum WifiDirectConnectionStatus
+    {
+        Disconnected,
+        Connected
+    }
+}

@@ -1,0 +1,8 @@
+namespace McfSdkLib.Models.Enums
+{
+    public enum WifiDirectDeviceRole
+    {
+        GroupOwner,
+        GroupClient
+    }
+}

@@ -1,0 +1,8 @@
+namespace McfSdkLib.Session.Connections
+{
+    public enum ConnectionResponseStatus
+    {
+        Accept,
+        Reject
+    }
+}

@@ -1,0 +1,8 @@
+namespace McfSdkLib.Session.Encryptions
+{
+    internal enum EncryptionType
+    {
+        CBCSameIV = 0,
+        CTRDiffIV = 1
+    }
+}
