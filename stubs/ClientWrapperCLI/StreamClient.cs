@@ -2,7 +2,8 @@
 // Connect opens a TCP connection to the server stand-in (WrapperCLI.StreamServer); Play, Pause and Stop are sent
 // to it as lines and change the status. The blank placeholder frames the server sends while playing are raised
 // as decoded frames: video as output width x height x 4 zero bytes (32-bit pixels), audio as 100 ms of
-// 48 kHz 16-bit stereo silence. Saving the received video to a file is not stood in for. Setup before the connection answers 104011 (wrong state) and is kept for it.
+// 48 kHz 16-bit stereo silence. Setup before the connection answers 104011 (wrong state) and is kept for it.
+// Saving the received video to a file is not stood in for.
 // States are McfSdkLib's RtpStatus values, return values its ErrorCode values.
 using System;
 using System.IO;

@@ -17,8 +17,7 @@ namespace WrapperCLI
 
     public class StreamServer : IDisposable
     {
-        public const int Port = 8086;
-        internal const int FrameIntervalMs = 100;
+        private const int Port = 8086, FrameIntervalMs = 100;
         private const int Success = 100000, AlreadyOpened = 104500, InvalidParameter = 104502, RtspSocketError = 104513;
         private const int Opened = 1000, Connected = 2000, Playing = 2001, Paused = 2002, Closed = 3000;
 

@@ -75,10 +75,11 @@ namespace McfSdkLib.Tests
         }
 
         [Theory]
-        [InlineData(EncryptionType.CBCSameIV)]
-        [InlineData(EncryptionType.CTRDiffIV)]
-        public void SessionKeyEncryptionRoundTrips(EncryptionType encryptionType)
+        [InlineData(0)]
+        [InlineData(1)]
+        public void SessionKeyEncryptionRoundTrips(int encryptionTypeValue)
         {
+            var encryptionType = (EncryptionType)encryptionTypeValue;
             byte[] sessionKey = CryptographyHelper.CreateSessionKey();
             byte[] nonce = CryptographyHelper.CreateIvBytes();
             byte[] plain = Encoding.UTF8.GetBytes("a message that spans more than one AES block");

@@ -12,12 +12,15 @@ namespace McfSdkLib.Support
     /// Watches the values of a registry key by polling them: raises <see cref="RegistryChanged"/> when a value
     /// is added, removed or changed, and <see cref="ErrorOccurred"/> (then stops) when the key can no longer be read.
     /// A monitor of a null key (the key does not exist) stays idle.
+    /// The monitor owns the key it is given: it closes it and opens the key afresh by its name at each poll,
+    /// because Mono's registry caches the values of a key while any handle to it is open, which would hide
+    /// the changes other processes make. The event's key is such a fresh handle, open while the handlers run.
     /// </summary>
     internal class RegistryMonitor : IDisposable
     {
         internal static readonly TimeSpan DefaultPollInterval = TimeSpan.FromSeconds(1);
 
-        private readonly RegistryKey key;
+        private readonly string keyName;
         private readonly TimeSpan pollInterval;
         private readonly object lockObj = new object();
         private Timer timer;
@@ -32,8 +35,9 @@ namespace McfSdkLib.Support
 
         internal RegistryMonitor(RegistryKey key, TimeSpan pollInterval)
         {
-            this.key = key;
             this.pollInterval = pollInterval;
+            keyName = key?.Name;
+            key?.Close();
         }
 
         internal bool IsMonitoring => timer != null;
@@ -42,14 +46,15 @@ namespace McfSdkLib.Support
         {
             lock (lockObj)
             {
-                if (key == null || timer != null)
+                if (keyName == null || timer != null)
                 {
                     return;
                 }
 
                 try
                 {
-                    lastValues = ReadValues();
+                    using RegistryKey key = OpenKey();
+                    lastValues = ReadValues(key);
                 }
                 catch (Exception ex)
                 {
@@ -82,7 +87,7 @@ namespace McfSdkLib.Support
                 return;
             }
 
-            bool changed;
+            RegistryKey changedKey = null;
             Exception error = null;
             try
             {
@@ -91,14 +96,22 @@ namespace McfSdkLib.Support
                     return;
                 }
 
-                Dictionary<string, string> values = ReadValues();
-                changed = values.Count != lastValues.Count
+                RegistryKey key = OpenKey();
+                Dictionary<string, string> values = ReadValues(key);
+                bool changed = values.Count != lastValues.Count
                     || values.Any(value => !lastValues.TryGetValue(value.Key, out string last) || last != value.Value);
                 lastValues = values;
+                if (changed)
+                {
+                    changedKey = key;
+                }
+                else
+                {
+                    key.Close();
+                }
             }
             catch (Exception ex)
             {
-                changed = false;
                 error = ex;
                 timer?.Dispose();
                 timer = null;
@@ -110,16 +123,38 @@ namespace McfSdkLib.Support
 
             if (error != null)
             {
-                Logger.LogWarn($"Registry monitor of {key.Name} stopped: {error.Message}");
+                Logger.LogWarn($"Registry monitor of {keyName} stopped: {error.Message}");
                 ErrorOccurred?.Invoke(this, new ErrorEventArgs(error));
             }
-            else if (changed)
+            else if (changedKey != null)
             {
-                RegistryChanged?.Invoke(this, new RegisterChangedEvent(key));
+                using (changedKey)
+                {
+                    RegistryChanged?.Invoke(this, new RegisterChangedEvent(changedKey));
+                }
             }
         }
 
-        private Dictionary<string, string> ReadValues()
+        private RegistryKey OpenKey()
+        {
+            int separator = keyName.IndexOf('\\');
+            string hive = separator < 0 ? keyName : keyName.Substring(0, separator);
+            RegistryKey root = hive.ToUpperInvariant() switch
+            {
+                "HKEY_LOCAL_MACHINE" => Registry.LocalMachine,
+                "HKEY_CURRENT_USER" => Registry.CurrentUser,
+                "HKEY_USERS" => Registry.Users,
+                "HKEY_CLASSES_ROOT" => Registry.ClassesRoot,
+                "HKEY_CURRENT_CONFIG" => Registry.CurrentConfig,
+                _ => throw new NotSupportedException($"Cannot monitor {keyName}")
+            };
+
+            return separator < 0
+                ? throw new NotSupportedException($"Cannot monitor a whole hive ({keyName})")
+                : root.OpenSubKey(keyName.Substring(separator + 1)) ?? throw new IOException($"{keyName} no longer exists");
+        }
+
+        private static Dictionary<string, string> ReadValues(RegistryKey key)
         {
             return key.GetValueNames().ToDictionary(name => name, name => Format(key.GetValue(name)));
         }

@@ -27,13 +27,13 @@ namespace McfSdkLib.Support
         /// <summary>"AA:BB:CC:DD:EE:FF" becomes "**:**:**:**:EE:FF"</summary>
         internal static string MaskMacAddress(string macAddress)
         {
-            return MaskGroups(macAddress, macAddress?.IndexOf('-') >= 0 ? '-' : ':', false, 2);
+            return MaskGroups(macAddress, macAddress?.IndexOf('-') >= 0 ? '-' : ':', false, 2, "**");
         }
 
         /// <summary>"192.168.1.20" becomes "192.168.*.*"; an IPv6 address keeps its first two groups</summary>
         internal static string MaskIpAddress(string ipAddress)
         {
-            return MaskGroups(ipAddress, ipAddress?.IndexOf(':') >= 0 ? ':' : '.', true, 2);
+            return MaskGroups(ipAddress, ipAddress?.IndexOf(':') >= 0 ? ':' : '.', true, 2, "*");
         }
 
         /// <summary>"192.168.1.20:5000" becomes "192.168.*.*:5000"</summary>
@@ -42,7 +42,7 @@ namespace McfSdkLib.Support
             return endPoint == null ? string.Empty : $"{MaskIpAddress(endPoint.Address?.ToString())}:{endPoint.Port}";
         }
 
-        private static string MaskGroups(string value, char separator, bool keepFirst, int keepCount)
+        private static string MaskGroups(string value, char separator, bool keepFirst, int keepCount, string maskedGroup)
         {
             if (string.IsNullOrEmpty(value))
             {
@@ -57,7 +57,7 @@ namespace McfSdkLib.Support
 
             int firstKept = keepFirst ? 0 : groups.Length - keepCount;
             return string.Join(separator.ToString(), groups.Select((group, i) =>
-                i >= firstKept && i < firstKept + keepCount ? group : new string(MaskChar, Math.Max(1, group.Length))));
+                i >= firstKept && i < firstKept + keepCount ? group : maskedGroup));
         }
 
         private static string Mask(string value, int keepStart, int keepEnd)

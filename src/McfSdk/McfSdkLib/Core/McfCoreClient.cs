@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -124,13 +125,52 @@ namespace McfSdkLib.Core
 
         public bool IsServiceRunning()
         {
-            Process[] processes = Process.GetProcessesByName(McfCoreProcessName);
+            Process[] processes = FindCoreProcesses(McfCoreProcessName);
             foreach (Process process in processes)
             {
                 process.Dispose();
             }
 
             return processes.Length > 0;
+        }
+
+        /// <summary>
+        /// The core's processes: found by their name, else by their command line. Under Mono a process started as
+        /// "mono McfCore.exe" is named after the runtime ("mono-sgen"), so there the processes whose command line
+        /// runs McfCore.exe are the core.
+        /// </summary>
+        internal static Process[] FindCoreProcesses(string processName)
+        {
+            Process[] processes = Process.GetProcessesByName(processName);
+            if (processes.Length > 0 || !Directory.Exists("/proc"))
+            {
+                return processes;
+            }
+
+            var found = new List<Process>();
+            foreach (string folder in Directory.GetDirectories("/proc"))
+            {
+                try
+                {
+                    if (!int.TryParse(Path.GetFileName(folder), out int processId))
+                    {
+                        continue;
+                    }
+
+                    string assembly = File.ReadAllText(Path.Combine(folder, "cmdline")).Split('\0')
+                        .FirstOrDefault(argument => argument.EndsWith(".exe", StringComparison.OrdinalIgnoreCase));
+                    if (string.Equals(Path.GetFileNameWithoutExtension(assembly ?? string.Empty), processName, StringComparison.OrdinalIgnoreCase))
+                    {
+                        found.Add(Process.GetProcessById(processId));
+                    }
+                }
+                catch (Exception)
+                {
+                    // the process ended meanwhile, or is not ours to read
+                }
+            }
+
+            return found.ToArray();
         }
 
         /// <summary>

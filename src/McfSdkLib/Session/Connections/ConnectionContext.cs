@@ -1,6 +1,7 @@
 using System.Net;
 using McfSdkLib.Common;
 using McfSdkLib.Models;
+using McfSdkLib.Support;
 
 namespace McfSdkLib.Session.Connections
 {

@@ -114,14 +114,14 @@ namespace McfSdkLib.Session.Connections.Sockets
             Action sendMessageAction = () =>
             {
                 ContinuityPacket continuityPacket;
-                if (encryptOption == EncryptOption.Encrypt)
+                if (encryptOption == EncryptOption.EncryptEnabled)
                 {
                     byte[] encryptedMessage = Cryptography.SessionKeyEncrypt(message, sessionKey, nonce, encryptionType);
                     continuityPacket = new ContinuityPacket { Id = messageId, Type = (int)PacketType.Message, Payload = ByteString.CopyFrom(encryptedMessage) };
                 }
                 else
                 {
-                    continuityPacket = new ContinuityPacket { Id = messageId, Type = (int)PacketType.MessageNoEncrypt, Payload = ByteString.CopyFrom(message) };
+                    continuityPacket = new ContinuityPacket { Id = messageId, Type = (int)PacketType.RawMessage, Payload = ByteString.CopyFrom(message) };
                 }
 
                 continuityPacket.WriteDelimitedTo(stream);

@@ -357,7 +357,7 @@ namespace McfSdkLib.Session.Connections
                 return result;
             }
 
-            if (!State.EnsureIsConnecting(() => State.GoToConnected(DispatchPeerStatusChanged)))
+            if (!State.EnsureIsConnecting(() => State.GoToConnected(DispatchPeerStatusChanged), false))
             {
                 return ErrorCode.SessionIllegalStateError;
             }
@@ -882,7 +882,7 @@ namespace McfSdkLib.Session.Connections
                 State.EnsureIsConnected();
 
                 Message result = ErrorCode.SessionIllegalArgumentError;
-                PacketType type = encryptOption.Equals(EncryptOption.EncryptEnabled) ? PacketType.EncryptedMessage : PacketType.RawMessage;
+                PacketType type = encryptOption.Equals(EncryptOption.EncryptEnabled) ? PacketType.Message : PacketType.RawMessage;
 
                 switch (messageType)
                 {
