@@ -48,14 +48,13 @@ namespace McfCore
             Version version = Version.Parse(Setting(args, "--version", "MCF_CORE_VERSION", "1.13.0.0"));
             int sepVersion = int.Parse(Setting(args, "--sep", "MCF_CORE_SEP_VERSION", "150000"));
 
-            // The package install this program stands in for: its folder, LocalState, and the launcher record
+            // The package install this program stands in for: its folder, LocalState with the core's log folder, the launcher record
             string package = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Packages", PackageName);
-            Directory.CreateDirectory(Path.Combine(package, "LocalState"));
-            File.WriteAllText(Path.Combine(package, ServiceLauncher), typeof(Program).Assembly.Location);
+            string logs = Path.Combine(package, "LocalState", "Quavilor", "MCFCore", "Logs");
+            Directory.CreateDirectory(logs);
+            File.WriteAllText(Path.Combine(package, ServiceLauncher), Path.Combine(Path.GetDirectoryName(typeof(Program).Assembly.Location), "mcfcore"));
             if (args.Contains(LaunchArgument))
             {
-                string logs = Path.Combine(package, "LocalState", "Quavilor", "MCFCore", "Logs");
-                Directory.CreateDirectory(logs);
                 logFile = Path.Combine(logs, "McfCore.log");
             }
 
@@ -127,24 +126,12 @@ namespace McfCore
         internal IPAddress Ip { get; }
         internal string Mac { get; set; }
 
-        internal bool Registered;
-        internal int AppId;
-        internal string Name;
-        internal string Type;
+        internal bool Registered, Advertising, Discovering, FastDiscovering, ExtendedDiscovering, MessageListener, SessionOpen;
+        internal int AppId, LastMessageId, ActionListener;
+        internal string Name, Type, Packet;
         internal JsonObject App = new JsonObject();
-
-        internal bool Advertising;
-        internal string Packet;
-        internal bool Discovering;
-        internal bool FastDiscovering;
-        internal bool ExtendedDiscovering;
         internal string[] FastTypes = new string[0];
         internal HashSet<string> Nearby = new HashSet<string>();
-
-        internal bool MessageListener;
-        internal int LastMessageId;
-        internal int ActionListener;
-        internal bool SessionOpen;
         internal readonly Dictionary<int, string> Resources = new Dictionary<int, string>();
         internal readonly Dictionary<int, JsonObject> WifiDirect = new Dictionary<int, JsonObject>();
 
@@ -176,32 +163,14 @@ namespace McfCore
         private const string Success = "Success";
         private static readonly TimeSpan AckTimeout = TimeSpan.FromSeconds(5);
 
-        private static readonly Dictionary<string, string> ErrorEvents = new Dictionary<string, string>
+        // The event that tells a device a call of its failed (lookups and Initialize have none)
+        private static readonly Dictionary<string, string> ErrorEvents = new (string Event, string Methods)[]
         {
-            ["StartAdvertisement"] = "DiscoveryErrorOccurred",
-            ["StopAdvertisement"] = "DiscoveryErrorOccurred",
-            ["StartDiscovery"] = "DiscoveryErrorOccurred",
-            ["StartFastDiscovery"] = "DiscoveryErrorOccurred",
-            ["StopDiscovery"] = "DiscoveryErrorOccurred",
-            ["StartExtendedDiscovery"] = "DiscoveryErrorOccurred",
-            ["StopExtendedDiscovery"] = "DiscoveryErrorOccurred",
-            ["CheckApStatus"] = "DiscoveryErrorOccurred",
-            ["CheckVersion"] = "DiscoveryErrorOccurred",
-            ["SendMessage"] = "SimpleMessageErrorOccurred",
-            ["StartMessageListener"] = "SimpleMessageErrorOccurred",
-            ["StopMessageListener"] = "SimpleMessageErrorOccurred",
-            ["OpenSession"] = "SessionErrorOccurred",
-            ["CloseSession"] = "SessionErrorOccurred",
-            ["RequestConnect"] = "SessionErrorOccurred",
-            ["ResponseConnection"] = "SessionErrorOccurred",
-            ["Disconnect"] = "SessionErrorOccurred",
-            ["AcquirePreConnection"] = "SessionErrorOccurred",
-            ["ReleasePreConnection"] = "SessionErrorOccurred",
-            ["SetWifiDirectStatus"] = "ErrorOccurred",
-            ["RegisterAppActionListener"] = "ErrorOccurred",
-            ["InvokeAction"] = "ErrorOccurred",
-            ["StartNetworkInfoListener"] = "ErrorOccurred",
-        };
+            ("DiscoveryErrorOccurred", "StartAdvertisement StopAdvertisement StartDiscovery StartFastDiscovery StopDiscovery StartExtendedDiscovery StopExtendedDiscovery CheckApStatus CheckVersion"),
+            ("SimpleMessageErrorOccurred", "SendMessage StartMessageListener StopMessageListener"),
+            ("SessionErrorOccurred", "OpenSession CloseSession RequestConnect ResponseConnection Disconnect AcquirePreConnection ReleasePreConnection"),
+            ("ErrorOccurred", "SetWifiDirectStatus RegisterAppActionListener InvokeAction StartNetworkInfoListener"),
+        }.SelectMany(group => group.Methods.Split(' ').Select(method => (Method: method, group.Event))).ToDictionary(e => e.Method, e => e.Event);
 
         private sealed class Request
         {
@@ -263,9 +232,11 @@ namespace McfCore
             {
                 lock (gate)
                 {
-                    Withdraw(peer, "SessionDeviceDisconnectedByCoreUnknownReason");
-                    peers.Remove(peer);
-                    Refresh();
+                    if (peers.Remove(peer))
+                    {
+                        Withdraw(peer, "SessionDeviceDisconnectedByCoreUnknownReason");
+                        Refresh();
+                    }
                 }
 
                 peer.Client.Close();
@@ -470,10 +441,17 @@ namespace McfCore
                 return "InitializeIllegalArgumentError";
             }
 
-            // A device that comes back (recovery, a new Initialize) keeps its MAC when it is free
+            // A device that comes back (recovery, a new Initialize) keeps its MAC; a link of its that is still here is stale
             string requested = MacOf(a);
-            if (!p.Registered && requested != null && requested != p.Mac && peers.All(o => o.Mac != requested))
+            if (!p.Registered && requested != null && requested != p.Mac)
             {
+                Peer stale = peers.FirstOrDefault(o => o.Mac == requested);
+                if (stale != null)
+                {
+                    Withdraw(stale, "SessionDeviceDisconnectedByCoreNetworkError");
+                    peers.Remove(stale);
+                    stale.Client.Close();
+                }
                 p.Mac = requested;
             }
 

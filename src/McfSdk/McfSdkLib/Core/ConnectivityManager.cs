@@ -429,7 +429,11 @@ namespace McfSdkLib.Core
         {
             Process process = (Process)obj;
             Logger.LogDebug("[+]");
-            process.WaitForExit();
+            // Mono's WaitForExit returns at once for a process this one did not start: poll HasExited instead
+            while (!process.HasExited)
+            {
+                Thread.Sleep(1000);
+            }
             process.Dispose();
             try
             {

@@ -245,14 +245,6 @@ namespace McfSdkLib.Core
                 case "ErrorOccurred":
                     ErrorOccurred?.Invoke(result);
                     break;
-                case "WifiInfoUpdated":
-                    WifiInfoUpdated?.Invoke((e["wifiInfos"] as JsonArray ?? new JsonArray()).Select(info => new ContinuityWifiInfo
-                    {
-                        Type = ToEnum(info["type"], WifiNetworkInterface.Invalid),
-                        Status = ToEnum(info["status"], ContinuityWifiInfoStatus.WIFI_NETWORK_DISCONNECTED),
-                        Frequency = info["frequency"]?.GetValue<int>() ?? 0
-                    }).ToList());
-                    break;
                 case "SetResourceInfoStatus":
                     SetResourceInfoStatus?.Invoke(result);
                     break;

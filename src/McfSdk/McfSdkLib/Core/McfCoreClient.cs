@@ -37,12 +37,15 @@ namespace McfSdkLib.Core
     internal partial class McfCoreClient : IMcfCore
     {
         private const string HostVariable = "MCF_CORE_HOST";
+        private const string PortVariable = "MCF_CORE_PORT";
         private const string ExecutableVariable = "MCF_CORE_EXE";
         private static readonly TimeSpan CallTimeout = TimeSpan.FromSeconds(10);
         private static readonly TimeSpan StartTimeout = TimeSpan.FromSeconds(15);
 
+        private static readonly Uri CoreAddress = new Uri(CoreProperties.ServiceMetadataAddress);
+
         private readonly object linkLock = new object();
-        private Link link;
+        private volatile Link link;
         private int lastCallId;
         private AppId? appId;
         private string registration;
@@ -64,16 +67,9 @@ namespace McfSdkLib.Core
 
         private static string PackageFolder => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Packages", CoreProperties.PackageName);
 
-        private static string CoreHost
-        {
-            get
-            {
-                string host = Environment.GetEnvironmentVariable(HostVariable);
-                return string.IsNullOrEmpty(host) ? new Uri(CoreProperties.ServiceMetadataAddress).Host : host;
-            }
-        }
-
-        private static int CorePort => new Uri(CoreProperties.ServiceMetadataAddress).Port;
+        // MCF_CORE_HOST / MCF_CORE_PORT, when set, name another address than CoreProperties' (a core beyond a network namespace)
+        private static string CoreHost => Setting(HostVariable, CoreAddress.Host);
+        private static int CorePort => int.Parse(Setting(PortVariable, CoreAddress.Port.ToString()));
 
         public void SetAppId(AppId appId)
         {
@@ -125,7 +121,7 @@ namespace McfSdkLib.Core
 
         public bool IsServiceRunning()
         {
-            Process[] processes = FindCoreProcesses(McfCoreProcessName);
+            Process[] processes = Process.GetProcessesByName(McfCoreProcessName);
             foreach (Process process in processes)
             {
                 process.Dispose();
@@ -135,52 +131,13 @@ namespace McfSdkLib.Core
         }
 
         /// <summary>
-        /// The core's processes: found by their name, else by their command line. Under Mono a process started as
-        /// "mono McfCore.exe" is named after the runtime ("mono-sgen"), so there the processes whose command line
-        /// runs McfCore.exe are the core.
-        /// </summary>
-        internal static Process[] FindCoreProcesses(string processName)
-        {
-            Process[] processes = Process.GetProcessesByName(processName);
-            if (processes.Length > 0 || !Directory.Exists("/proc"))
-            {
-                return processes;
-            }
-
-            var found = new List<Process>();
-            foreach (string folder in Directory.GetDirectories("/proc"))
-            {
-                try
-                {
-                    if (!int.TryParse(Path.GetFileName(folder), out int processId))
-                    {
-                        continue;
-                    }
-
-                    string assembly = File.ReadAllText(Path.Combine(folder, "cmdline")).Split('\0')
-                        .FirstOrDefault(argument => argument.EndsWith(".exe", StringComparison.OrdinalIgnoreCase));
-                    if (string.Equals(Path.GetFileNameWithoutExtension(assembly ?? string.Empty), processName, StringComparison.OrdinalIgnoreCase))
-                    {
-                        found.Add(Process.GetProcessById(processId));
-                    }
-                }
-                catch (Exception)
-                {
-                    // the process ended meanwhile, or is not ours to read
-                }
-            }
-
-            return found.ToArray();
-        }
-
-        /// <summary>
         /// Launches the core: the executable named by MCF_CORE_EXE, else the one the core's package records in its
-        /// ServiceLauncher file; under Mono it runs as "mono McfCore.exe key.mcfcore.launch=mcfcore.launch".
+        /// ServiceLauncher file, with the launch argument "key.mcfcore.launch=mcfcore.launch".
         /// Returns when the core accepts connections (or StartTimeout passed).
         /// </summary>
         public async Task StartAsync()
         {
-            if (IsServiceRunning())
+            if (IsReachable())
             {
                 return;
             }
@@ -198,9 +155,7 @@ namespace McfSdkLib.Core
                 return;
             }
 
-            bool onMono = Type.GetType("Mono.Runtime") != null;
-            string launchArgument = $"{CoreProperties.LaunchKey}={CoreProperties.LaunchValue}";
-            var startInfo = new ProcessStartInfo(onMono ? "mono" : executable, (onMono ? $"\"{executable}\" " : string.Empty) + launchArgument)
+            var startInfo = new ProcessStartInfo(executable, $"{CoreProperties.LaunchKey}={CoreProperties.LaunchValue}")
             {
                 UseShellExecute = false,
                 CreateNoWindow = true,
@@ -226,32 +181,23 @@ namespace McfSdkLib.Core
             }
 
             Stopwatch watch = Stopwatch.StartNew();
-            while (watch.Elapsed < StartTimeout)
+            while (!IsReachable())
             {
-                try
+                if (watch.Elapsed > StartTimeout)
                 {
-                    Connect().Close();
-                    Logger.LogInfo("MCF Core started");
+                    Logger.LogError("The MCF Core did not start in time");
                     return;
                 }
-                catch (McfCoreException)
-                {
-                    await Task.Delay(200);
-                }
+
+                await Task.Delay(200);
             }
 
-            Logger.LogError("The MCF Core did not start in time");
+            Logger.LogInfo("MCF Core started");
         }
 
         public void Deinitialize()
         {
-            Link old;
-            lock (linkLock)
-            {
-                old = link;
-                link = null;
-            }
-
+            Link old = Detach();
             if (old != null && IsInitialized)
             {
                 try
@@ -287,17 +233,11 @@ namespace McfSdkLib.Core
             try
             {
                 Link current = link;
+                bool ownLink = current == null || current.Closed;
                 JsonObject answer;
-                if (current != null && !current.Closed)
+                using (Link on = ownLink ? Connect() : null)
                 {
-                    answer = Call("GetInfo");
-                }
-                else
-                {
-                    using (Link own = Connect())
-                    {
-                        answer = Call("GetInfo", null, own);
-                    }
+                    answer = Call("GetInfo", null, on ?? current);
                 }
 
                 return new MCFInfo
@@ -397,13 +337,7 @@ namespace McfSdkLib.Core
         /// </summary>
         public void AbortCore()
         {
-            Link old;
-            lock (linkLock)
-            {
-                old = link;
-                link = null;
-            }
-
+            Link old = Detach();
             IsInitialized = false;
             old?.Close();
         }
@@ -506,6 +440,29 @@ namespace McfSdkLib.Core
             }
 
             return ToErrorCode(result);
+        }
+
+        private Link Detach()
+        {
+            lock (linkLock)
+            {
+                Link old = link;
+                link = null;
+                return old;
+            }
+        }
+
+        private bool IsReachable()
+        {
+            try
+            {
+                Connect().Close();
+                return true;
+            }
+            catch (McfCoreException)
+            {
+                return false;
+            }
         }
 
         private void Reconnect()
@@ -695,6 +652,12 @@ namespace McfSdkLib.Core
         private static T ToEnum<T>(JsonNode node, T fallback) where T : struct, Enum
         {
             return Enum.TryParse(node?.ToString(), out T value) ? value : fallback;
+        }
+
+        private static string Setting(string variable, string fallback)
+        {
+            string value = Environment.GetEnvironmentVariable(variable);
+            return string.IsNullOrEmpty(value) ? fallback : value;
         }
 
         private static string ToBase64(byte[] data)
