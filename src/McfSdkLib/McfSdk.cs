@@ -14,6 +14,7 @@ using McfSdkLib.Models.WifiDirect;
 using McfSdkLib.ResourceSharing;
 using McfSdkLib.Session;
 using McfSdkLib.SimpleMessage;
+using McfSdkLib.Stream;
 using McfSdkLib.Utility;
 
 namespace McfSdkLib
@@ -40,6 +41,7 @@ namespace McfSdkLib
         public IDiscoveryManager DiscoveryManager { get; private set; }
         public ISimpleMessageManager SimpleMessageManager { get; private set; }
         public IResourceSharing ResourceSharing { get; private set; }
+        public IStreamServer StreamServer { get; private set; }
 
         public async Task<int> Initialize(AppId appId, bool runCore, ApplicationInfo applicationInfo)
         {
@@ -95,6 +97,7 @@ namespace McfSdkLib
             DiscoveryManager = new DiscoveryManager();
             SimpleMessageManager = new SimpleMessageManager();
             ResourceSharing = new ResourceSharingManager();
+            StreamServer = new Stream.Server.StreamServer((SessionManager)SessionManager);
 
             return (int)ErrorCode.Success;
         }
@@ -117,6 +120,7 @@ namespace McfSdkLib
             DiscoveryManager = null;
             SimpleMessageManager = null;
             ResourceSharing = null;
+            StreamServer = null;
 
             ConnectivityManager.Reset();
             Core.Deinitialize();

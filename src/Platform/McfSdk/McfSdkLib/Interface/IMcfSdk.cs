@@ -2,6 +2,7 @@ using McfSdkLib.Models;
 using McfSdkLib.Models.Connection;
 using McfSdkLib.Models.Enums;
 using McfSdkLib.Models.WifiDirect;
+using McfSdkLib.Stream;
 using System;
 using System.Threading.Tasks;
 using McfSdkLib.Utility;
@@ -23,6 +24,7 @@ namespace McfSdkLib.Interface
         IDiscoveryManager DiscoveryManager { get; }
         ISimpleMessageManager SimpleMessageManager { get; }
         IResourceSharing ResourceSharing { get; }
+        IStreamServer StreamServer { get; }
 
         Task<int> Initialize(AppId appId, bool runCore, ApplicationInfo applicationInfo);
         int Finalize();
