@@ -93,6 +93,7 @@ namespace McfSdkLib.Session.Connections
             MaxThroughput.DataReceived += OnMaxThroughputDataReceived;
 
             packetReceivedHandler = new PacketReceivedHandler(Context, MessageManager);
+            rtpStream = new RtpStream(this); // listens from the start: a StreamInfo may come before the app reads RtpStream
             connectionRequestRetryManager = new ConnectionRequestRetryManager(CallCoreRequestConnect);
             connectionRequestRetryManager.MaxRetryCountReached += ConnectionRequestRetryManager_MaxRetryCountReached;
             maxThroughputTokenSource = new CancellationTokenSource();
