@@ -95,6 +95,7 @@ namespace McfSdkLib.Stream.Server
 
             this.connection = connection;
 
+            connection.packetReceivedHandler.StreamingPacketReceived -= PacketReceivedHandler_StreamingPacketReceived; // once per connection when joined again
             connection.packetReceivedHandler.StreamingPacketReceived += PacketReceivedHandler_StreamingPacketReceived;
 
             this.SendStreamInfoCommand();
