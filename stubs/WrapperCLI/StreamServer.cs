@@ -177,9 +177,9 @@ namespace WrapperCLI
                     }
                 }
             }
-            catch (Exception e) when (e is IOException || e is ObjectDisposedException)
+            catch (Exception e) when (e is IOException || e is ObjectDisposedException || e is ArgumentException)
             {
-                // The client left or the server closed.
+                // The client left or the server closed (ArgumentException: closed before the reader was made).
             }
             finally
             {
