@@ -12,6 +12,8 @@ using McfSdkLib.Models.Enums;
 using McfSdkLib.Models.Policy;
 using McfSdkLib.Session.Connections;
 using McfSdkLib.Session.IO;
+using McfSdkLib.Session.Packet.Streaming;
+using McfSdkLib.Stream;
 
 internal static class Program
 {
@@ -19,6 +21,8 @@ internal static class Program
     private static string respond = "accept";
     private static string files = "deny";
     private static string fileFolder = ".";
+    private static IStreamServer streamServer;
+    private static readonly System.Collections.Generic.HashSet<IRtpStream> rtpStreams = new System.Collections.Generic.HashSet<IRtpStream>();
 
     private static void Print(string line)
     {
@@ -114,6 +118,16 @@ internal static class Program
             case "disconnect":
                 Print($"disconnect {(ErrorCode)sdk.SessionManager.Disconnect(Connection(w[1]).Device)}");
                 break;
+            case "stream": // stream open|close|join <id>
+                ErrorCode streamResult = w[1] == "open" ? streamServer.Open() : w[1] == "join" ? streamServer.RequestJoin(Nearby(w[2])) : streamServer.Close();
+                Print($"stream {streamResult}");
+                break;
+            case "rtp": // rtp <id> res <width> <height>|connect|play|pause|stop|decline <error>
+                IRtpStream rtp = RtpStream(Connection(w[1]));
+                string[] a = w.Length > 3 ? w[3].Split(' ') : new string[0];
+                Print("rtp " + (w[2] == "res" ? rtp.SetVideoOutputResolution(int.Parse(a[0]), int.Parse(a[1])) : w[2] == "connect" ? rtp.Connect()
+                    : w[2] == "play" ? rtp.Play() : w[2] == "pause" ? rtp.Pause() : w[2] == "stop" ? rtp.Stop() : rtp.Decline(EnableOptionType.Both, int.Parse(a[0]))));
+                break;
             case "finalize":
                 Print($"finalize {(ErrorCode)sdk.Finalize()}");
                 break;
@@ -126,6 +140,9 @@ internal static class Program
     private static void Subscribe()
     {
         sdk.DiscoveryManager.DeviceChanged += () => Print("device-changed");
+        streamServer = sdk.StreamServer;
+        streamServer.StatusChanged += (sender, e) => Print($"stream-status {e.OldStatus} {e.NewStatus} {e.Device?.DeviceId ?? "-"} {e.ErrorCode}");
+        streamServer.RequestRejected += (sender, e) => Print($"stream-rejected {e.Connection.Device.DeviceId} {e.EnableOption} {e.ErrorCode}");
         sdk.SimpleMessageManager.MessageReceived += (deviceId, message) => Print($"simple {deviceId} {Encoding.UTF8.GetString(message)}");
         sdk.AppActionChanged += (deviceId, actionInfo) => Print($"action {deviceId} {Encoding.UTF8.GetString(actionInfo.ActionData)}");
         sdk.SessionManager.PeerStatusChanged += (sender, e) => Print($"peer {e.Connection.Device.DeviceId} {e.NewStatus} {e.Reason}");
@@ -143,6 +160,18 @@ internal static class Program
                 Watch(e.Connection);
             }
         };
+    }
+
+    // The app first reads connection.RtpStream when it acts on the stream (after the server's offer).
+    private static IRtpStream RtpStream(IConnection connection)
+    {
+        IRtpStream rtp = connection.RtpStream;
+        if (rtpStreams.Add(rtp))
+        {
+            rtp.RtpStatusChanged += (sender, e) => Print($"rtp-status {e.OldStatus} {e.NewStatus} {e.Reason} {e.EnableOption} {e.ConfigureOption?.VideoCodec}");
+            rtp.VideoFrameReceived += (sender, frame) => Print($"rtp-video {frame.GetByteArray().Length}");
+        }
+        return rtp;
     }
 
     private static void Watch(IConnection connection)
