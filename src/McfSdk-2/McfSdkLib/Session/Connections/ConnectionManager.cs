@@ -576,6 +576,10 @@ namespace McfSdkLib.Session.Connections
                     await SessionContext.PeerListUpdate.SendUpdateRequestAsync(false);
                 });
             }
+            else if (networkTopology == NetworkTopology.Star && deviceId == SessionContext.HostDeviceId)
+            {
+                HandleHostDisconnection();
+            }
         }
 
         internal void HandleHostDisconnection()
