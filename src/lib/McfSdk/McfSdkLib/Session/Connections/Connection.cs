@@ -382,9 +382,9 @@ namespace McfSdkLib.Session.Connections
 
             Logger.LogDebug($"Result: {result}");
 
-            LowDelay.SetSocket(tcpClient);
             LowDelay.nonce = result.NonceB;
             LowDelay.encryptionType = result.EncryptionType;
+            LowDelay.SetSocket(tcpClient);
 
             LowDelay.StartProcessing();
 
@@ -652,6 +652,7 @@ namespace McfSdkLib.Session.Connections
 
                 Logger.LogDebug("[-] ConnectAsync");
 
+                isWaitingForMaxThroughput = true;
                 Task.Run(() =>
                 {
                     Logger.LogInfo("Wait for MaxThroughput.");
@@ -1085,8 +1086,6 @@ namespace McfSdkLib.Session.Connections
         internal void WaitForMaxThroughput()
         {
             Logger.LogInfo("[+]");
-
-            isWaitingForMaxThroughput = true;
 
             try
             {
