@@ -138,7 +138,7 @@ internal static class Program
         };
         sdk.SessionManager.PeerStatusChanged += (sender, e) =>
         {
-            if (e.NewStatus == McfSdkLib.Session.Connections.States.PeerState.Connected && lastConnections.TryAdd(e.Connection.Device.DeviceId, e.Connection))
+            if (e.NewStatus == McfSdkLib.Session.Connections.States.PeerState.Connected && !(lastConnections.TryGetValue(e.Connection.Device.DeviceId, out IConnection known) && known == e.Connection))
             {
                 Watch(e.Connection);
             }
