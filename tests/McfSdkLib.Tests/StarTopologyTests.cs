@@ -21,7 +21,7 @@ namespace McfSdkLib.Tests
             "ip link set mcfstar-$d master mcfstar-br up; ip -n mcfstar-$d addr add 10.46.103.$n/24 dev eth0; " +
             "ip -n mcfstar-$d link set eth0 up; ip -n mcfstar-$d link set lo up; done";
 
-        private const string RemoveNetwork = "for d in a b c; do ip netns del mcfstar-$d; done 2>/dev/null; ip link del mcfstar-br 2>/dev/null; true";
+        private const string RemoveNetwork = "for d in a b c; do ip link del mcfstar-$d; ip netns del mcfstar-$d; done 2>/dev/null; ip link del mcfstar-br 2>/dev/null; true";
 
         private static void Shell(string script)
         {
