@@ -383,9 +383,9 @@ namespace McfSdkLib.Session.Connections
 
             Logger.LogDebug($"Result: {result}");
 
-            LowDelay.SetSocket(tcpClient);
             LowDelay.nonce = result.NonceB;
             LowDelay.encryptionType = result.EncryptionType;
+            LowDelay.SetSocket(tcpClient);
 
             LowDelay.StartProcessing();
 
@@ -653,6 +653,7 @@ namespace McfSdkLib.Session.Connections
 
                 Logger.LogDebug("[-] ConnectAsync");
 
+                isWaitingForMaxThroughput = true;
                 Task.Run(() =>
                 {
                     Logger.LogInfo("Wait for MaxThroughput.");
@@ -1086,8 +1087,6 @@ namespace McfSdkLib.Session.Connections
         internal void WaitForMaxThroughput()
         {
             Logger.LogInfo("[+]");
-
-            isWaitingForMaxThroughput = true;
 
             try
             {
