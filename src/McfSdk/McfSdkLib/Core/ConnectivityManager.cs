@@ -80,7 +80,7 @@ namespace McfSdkLib.Core
         {
             try
             {
-                var processes = Process.GetProcessesByName(this.core.McfCoreProcessName);
+                var processes = McfCoreClient.GetProcessesNamed(this.core.McfCoreProcessName);
 
                 // Only take the Core process running in the current session
                 using Process current = Process.GetCurrentProcess();

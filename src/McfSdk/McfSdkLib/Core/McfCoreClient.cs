@@ -121,13 +121,38 @@ namespace McfSdkLib.Core
 
         public bool IsServiceRunning()
         {
-            Process[] processes = Process.GetProcessesByName(McfCoreProcessName);
+            Process[] processes = GetProcessesNamed(McfCoreProcessName);
             foreach (Process process in processes)
             {
                 process.Dispose();
             }
 
             return processes.Length > 0;
+        }
+
+        /// <summary>
+        /// The processes of that name. Mono names a process that this one started by its full path (GetProcessesByName
+        /// misses it) and any other by its file name: both are compared by file name.
+        /// </summary>
+        internal static Process[] GetProcessesNamed(string name)
+        {
+            return Process.GetProcesses().Where(process =>
+            {
+                try
+                {
+                    if (Path.GetFileName(process.ProcessName) == name)
+                    {
+                        return true;
+                    }
+                }
+                catch (Exception)
+                {
+                    // it exited meanwhile
+                }
+
+                process.Dispose();
+                return false;
+            }).ToArray();
         }
 
         /// <summary>
