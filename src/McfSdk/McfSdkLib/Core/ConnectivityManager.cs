@@ -412,7 +412,8 @@ namespace McfSdkLib.Core
             {
                 try
                 {
-                    newTask = Task.Run(() => MonitorProcessExit(coreProcess), mcfCoreProcessMonitorToken.Token);
+                    CancellationToken token = mcfCoreProcessMonitorToken.Token;
+                    newTask = Task.Run(() => MonitorProcessExit(coreProcess, token), token);
                 }
                 catch (TaskCanceledException)
                 {
@@ -425,14 +426,20 @@ namespace McfSdkLib.Core
         }
 
         // Wait until the Core process exits, then notify that Core is down
-        private void MonitorProcessExit(object obj)
+        private void MonitorProcessExit(object obj, CancellationToken token)
         {
             Process process = (Process)obj;
             Logger.LogDebug("[+]");
-            // Mono's WaitForExit returns at once for a process this one did not start: poll HasExited instead
+            // Mono's WaitForExit returns at once for a process this one did not start: poll HasExited instead, until
+            // StopCoreMonitor (else a monitor of an earlier Initialize would take the core of a later one down)
             while (!process.HasExited)
             {
-                Thread.Sleep(1000);
+                if (token.WaitHandle.WaitOne(1000))
+                {
+                    process.Dispose();
+                    Logger.LogDebug("MCF Core monitor stopped.");
+                    return;
+                }
             }
             process.Dispose();
             try
