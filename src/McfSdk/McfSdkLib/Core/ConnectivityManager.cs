@@ -36,6 +36,16 @@ namespace McfSdkLib.Core
         // Event to generate when Continuity Core connection changes
         internal event EventHandler<ConnectivityStatusEventArgs> CoreConnectivityStatusChanged;
 
+        // Mono closes its netlink socket when the last NetworkAddressChanged handler is removed, and closes that descriptor
+        // again when the socket is finalized: whatever file or socket of the process has the number by then is closed.
+        // So one handler stays for the process's lifetime and passes the changes on to the managers that listen.
+        private static event EventHandler NetworkAddressChanged;
+
+        static ConnectivityManager()
+        {
+            NetworkChange.NetworkAddressChanged += (sender, e) => NetworkAddressChanged?.Invoke(sender, e);
+        }
+
         private ConnectivityManager()
         {
             this.bluetoothStatusMonitor = CreateBluetoothMonitor();
@@ -171,7 +181,7 @@ namespace McfSdkLib.Core
         // Declare a handler to get connectivity status when network changed
         private void CreateConnectivityStatusCheck()
         {
-            NetworkChange.NetworkAddressChanged += NetworkStatusChanged;
+            NetworkAddressChanged += NetworkStatusChanged;
             UpdateConnectivityStatusAsync();
         }
 
@@ -267,7 +277,7 @@ namespace McfSdkLib.Core
         private void TearDown()
         {
             CoreConnectivityManager.Reset();
-            NetworkChange.NetworkAddressChanged -= NetworkStatusChanged;
+            NetworkAddressChanged -= NetworkStatusChanged;
             PowerSettingsNotification.DisplayStateChanged -= PowerSettingsNotification_DisplayStateChanged;
             TearDownBluetoothMonitor(bluetoothStatusMonitor);
             bluetoothStatusMonitor?.Dispose();
