@@ -19,6 +19,7 @@ internal static class Program
     private static string respond = "accept";
     private static string files = "deny";
     private static string fileFolder = ".";
+    private static bool connectivityWatched;
 
     private static void Print(string line)
     {
@@ -113,6 +114,21 @@ internal static class Program
                 break;
             case "disconnect":
                 Print($"disconnect {(ErrorCode)sdk.SessionManager.Disconnect(Connection(w[1]).Device)}");
+                break;
+            case "nearby":
+                Print("nearby " + string.Join(" ", sdk.DiscoveryManager.GetMyNearbyDevices()
+                    .Select(d => $"{d.DeviceId}={(d.AppData == null ? "" : Encoding.UTF8.GetString(d.AppData))}")));
+                break;
+            case "unlisten":
+                Print($"unlisten {(ErrorCode)sdk.SimpleMessageManager.StopMessageListener()}");
+                break;
+            case "connectivity":
+                if (!connectivityWatched)
+                {
+                    connectivityWatched = true;
+                    sdk.ConnectivityStatusChanged += (sender, e) => Print($"connectivity-changed {e.Status}");
+                }
+                Print($"connectivity {sdk.GetConnectivityStatus()}");
                 break;
             case "finalize":
                 Print($"finalize {(ErrorCode)sdk.Finalize()}");
