@@ -23,6 +23,7 @@ internal static class Program
     private static string fileFolder = ".";
     private static IStreamServer streamServer;
     private static readonly System.Collections.Generic.HashSet<IRtpStream> rtpStreams = new System.Collections.Generic.HashSet<IRtpStream>();
+    private static bool connectivityWatched;
 
     private static void Print(string line)
     {
@@ -127,6 +128,21 @@ internal static class Program
                 string[] a = w.Length > 3 ? w[3].Split(' ') : new string[0];
                 Print("rtp " + (w[2] == "res" ? rtp.SetVideoOutputResolution(int.Parse(a[0]), int.Parse(a[1])) : w[2] == "connect" ? rtp.Connect()
                     : w[2] == "play" ? rtp.Play() : w[2] == "pause" ? rtp.Pause() : w[2] == "stop" ? rtp.Stop() : rtp.Decline(EnableOptionType.Both, int.Parse(a[0]))));
+                break;
+            case "nearby":
+                Print("nearby " + string.Join(" ", sdk.DiscoveryManager.GetMyNearbyDevices()
+                    .Select(d => $"{d.DeviceId}={(d.AppData == null ? "" : Encoding.UTF8.GetString(d.AppData))}")));
+                break;
+            case "unlisten":
+                Print($"unlisten {(ErrorCode)sdk.SimpleMessageManager.StopMessageListener()}");
+                break;
+            case "connectivity":
+                if (!connectivityWatched)
+                {
+                    connectivityWatched = true;
+                    sdk.ConnectivityStatusChanged += (sender, e) => Print($"connectivity-changed {e.Status}");
+                }
+                Print($"connectivity {sdk.GetConnectivityStatus()}");
                 break;
             case "finalize":
                 Print($"finalize {(ErrorCode)sdk.Finalize()}");

@@ -36,6 +36,16 @@ namespace McfSdkLib.Core
         // Event to generate when Continuity Core connection changes
         internal event EventHandler<ConnectivityStatusEventArgs> CoreConnectivityStatusChanged;
 
+        // Mono closes its netlink socket when the last NetworkAddressChanged handler is removed, and closes that descriptor
+        // again when the socket is finalized: whatever file or socket of the process has the number by then is closed.
+        // So one handler stays for the process's lifetime and passes the changes on to the managers that listen.
+        private static event EventHandler NetworkAddressChanged;
+
+        static ConnectivityManager()
+        {
+            NetworkChange.NetworkAddressChanged += (sender, e) => NetworkAddressChanged?.Invoke(sender, e);
+        }
+
         private ConnectivityManager()
         {
             this.bluetoothStatusMonitor = CreateBluetoothMonitor();
@@ -80,7 +90,7 @@ namespace McfSdkLib.Core
         {
             try
             {
-                var processes = Process.GetProcessesByName(this.core.McfCoreProcessName);
+                var processes = McfCoreClient.GetProcessesNamed(this.core.McfCoreProcessName);
 
                 // Only take the Core process running in the current session
                 using Process current = Process.GetCurrentProcess();
@@ -171,7 +181,7 @@ namespace McfSdkLib.Core
         // Declare a handler to get connectivity status when network changed
         private void CreateConnectivityStatusCheck()
         {
-            NetworkChange.NetworkAddressChanged += NetworkStatusChanged;
+            NetworkAddressChanged += NetworkStatusChanged;
             UpdateConnectivityStatusAsync();
         }
 
@@ -267,7 +277,7 @@ namespace McfSdkLib.Core
         private void TearDown()
         {
             CoreConnectivityManager.Reset();
-            NetworkChange.NetworkAddressChanged -= NetworkStatusChanged;
+            NetworkAddressChanged -= NetworkStatusChanged;
             PowerSettingsNotification.DisplayStateChanged -= PowerSettingsNotification_DisplayStateChanged;
             TearDownBluetoothMonitor(bluetoothStatusMonitor);
             bluetoothStatusMonitor?.Dispose();
@@ -412,7 +422,8 @@ namespace McfSdkLib.Core
             {
                 try
                 {
-                    newTask = Task.Run(() => MonitorProcessExit(coreProcess), mcfCoreProcessMonitorToken.Token);
+                    CancellationToken token = mcfCoreProcessMonitorToken.Token;
+                    newTask = Task.Run(() => MonitorProcessExit(coreProcess, token), token);
                 }
                 catch (TaskCanceledException)
                 {
@@ -425,14 +436,20 @@ namespace McfSdkLib.Core
         }
 
         // Wait until the Core process exits, then notify that Core is down
-        private void MonitorProcessExit(object obj)
+        private void MonitorProcessExit(object obj, CancellationToken token)
         {
             Process process = (Process)obj;
             Logger.LogDebug("[+]");
-            // Mono's WaitForExit returns at once for a process this one did not start: poll HasExited instead
+            // Mono's WaitForExit returns at once for a process this one did not start: poll HasExited instead, until
+            // StopCoreMonitor (else a monitor of an earlier Initialize would take the core of a later one down)
             while (!process.HasExited)
             {
-                Thread.Sleep(1000);
+                if (token.WaitHandle.WaitOne(1000))
+                {
+                    process.Dispose();
+                    Logger.LogDebug("MCF Core monitor stopped.");
+                    return;
+                }
             }
             process.Dispose();
             try
