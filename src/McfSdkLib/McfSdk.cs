@@ -49,6 +49,8 @@ namespace McfSdkLib
             Logger.Initialize(appId, applicationInfo?.PackageFamilyName);
             Logger.LogWarn($"Public API: Initialize ({appId}, runCore: {runCore}, {applicationInfo})");
 
+            // a manager left torn down by an earlier core-down goes before this start makes a new one
+            ConnectivityManager.Reset();
             IMcfCore core = new McfCoreClient();
             GlobalContext.Instance.Core = core;
             core.SetAppId(appId);
