@@ -161,7 +161,6 @@ internal static class Program
         streamServer.RequestRejected += (sender, e) => Print($"stream-rejected {e.Connection.Device.DeviceId} {e.EnableOption} {e.ErrorCode}");
         sdk.SimpleMessageManager.MessageReceived += (deviceId, message) => Print($"simple {deviceId} {Encoding.UTF8.GetString(message)}");
         sdk.AppActionChanged += (deviceId, actionInfo) => Print($"action {deviceId} {Encoding.UTF8.GetString(actionInfo.ActionData)}");
-        sdk.SessionManager.PeerStatusChanged += (sender, e) => Print($"peer {e.Connection.Device.DeviceId} {e.NewStatus} {e.Reason}");
         sdk.SessionManager.PreConnectionStatusChanged += (btMac, networkType, status) => Print($"preconnection {networkType} {status}");
         sdk.SessionManager.ConnectionRequestReceived += (device, policy) =>
         {
@@ -176,6 +175,8 @@ internal static class Program
                 Watch(e.Connection);
             }
         };
+        // printed after the connection is watched: a command that follows the line finds it
+        sdk.SessionManager.PeerStatusChanged += (sender, e) => Print($"peer {e.Connection.Device.DeviceId} {e.NewStatus} {e.Reason}");
     }
 
     // The app first reads connection.RtpStream when it acts on the stream (after the server's offer).

@@ -216,12 +216,13 @@ namespace McfSdkLib.Session
 
         private void OnPeerStatusChanged(object sender, PeerStatusChangedEventArgs e)
         {
-            PeerStatusChanged?.Invoke(this, e);
-
+            // a disconnected connection leaves first: the app may connect that device again as it hears of it
             if (e.NewStatus == PeerState.Disconnected)
             {
                 ConnectionManager.OnDisconnected(e.Connection.Device.DeviceId);
             }
+
+            PeerStatusChanged?.Invoke(this, e);
         }
 
         private void OnDeviceDisconnected(string deviceId, ErrorCode disconnectReason)

@@ -88,9 +88,15 @@ namespace McfSdkLib.Session.IO.FileTransfer
                     cancellationToken.ThrowIfCancellationRequested();
                     if (accept)
                     { //accept the file transfer
-                        await GetFileTransferDataAsync(requestInfo.FileId, requestInfo.FileSize,
+                        ErrorCode received = await GetFileTransferDataAsync(requestInfo.FileId, requestInfo.FileSize,
                             fileStream, sessionKey, nonce, encryptionType, networkStream, cancellationToken);
-                        transferComplete = true;
+                        transferComplete = received.Succeeded();
+                        if (!transferComplete)
+                        {
+                            Logger.LogInfo($"File transfer [{requestInfo.FileId}] ended before the whole file: {received}");
+                            fileTransferProgressManager.OnFileProgressChanged(new FileProgressChangedEventArgs(
+                                id: requestInfo.FileId, state: FileTransferState.Canceled));
+                        }
                     }
                     else
                     {
@@ -284,7 +290,7 @@ namespace McfSdkLib.Session.IO.FileTransfer
                 this.decryptionAndWriterRunnerEnded.TryUpdate(id, true, false);
 
                 Logger.LogInfo($"{id}: Decription and writer runner ended");
-                return ErrorCode.Success;
+                return position < fileSize ? ErrorCode.SessionSendFileCanceledError : ErrorCode.Success; // the stream ended early
             });
         }
 

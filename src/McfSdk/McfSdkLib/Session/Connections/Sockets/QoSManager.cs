@@ -46,6 +46,7 @@ namespace McfSdkLib.Session.Connections.Sockets
             try
             {
                 timer.Stop();
+                changed = false; // a change made while this round runs is left for the next round
 
                 List<string> commands = new List<string>();
                 foreach (KeyValuePair<int, QoSConnection> connKV in connections)
@@ -95,10 +96,10 @@ namespace McfSdkLib.Session.Connections.Sockets
                 }
 
                 removePolicyList.Clear();
-                changed = false;
             }
             catch (Exception ex)
             {
+                changed = true;
                 Logger.LogException(ex);
             }
             finally

@@ -434,6 +434,7 @@ namespace McfSdkLib.Session.Connections
 
             udpClient?.Dispose();
             udpClient = new UdpClient(endpoint, Context.PeerUdpPort);
+            Context.SessionContext.QoSManager.ManageSocket(MessageType.UDP, TrafficType.LowDelay, udpClient.Client);
 
             return ErrorCode.Success;
 
