@@ -862,6 +862,12 @@ namespace McfSdkLib.Session.Connections
         {
             Logger.LogInfo("Get Max Throughput Connection");
 
+            // the peer's max-throughput socket is still on its way: a socket of our own now would cross it
+            if (isWaitingForMaxThroughput)
+            {
+                maxThroughputTokenSource.Token.WaitHandle.WaitOne(RECEIVE_MAX_THROUGHPUT_TIMEOUT);
+            }
+
             return GetOrReconnect(MaxThroughput);
         }
 
