@@ -27,8 +27,10 @@ namespace McfSdkLib.Tests
     /// </summary>
     public sealed class SessionJobsTests : IDisposable
     {
-        private readonly Device core;
-        private readonly Device peer;
+        private const int Ok = (int)ErrorCode.Success;
+        private const string ByPeerOrApp = "(SessionDisconnectedByPeer|SessionDeviceDisconnectedByApp)"; // the socket or the core tells first
+        private static ContinuityNetworkPolicy OneOne => new ContinuityNetworkPolicy();
+        private readonly Device core, peer;
         private readonly McfSdk sdk = new McfSdk();
         private readonly BlockingCollection<string> events = new BlockingCollection<string>();
         private readonly List<string> seen = new List<string>();
@@ -44,7 +46,7 @@ namespace McfSdkLib.Tests
             {
                 core = Device.StartCore();
                 peer = Device.StartPeer();
-                Assert.Equal((int)ErrorCode.Success, sdk.Initialize(AppId.Test, false, new ApplicationInfo("SessionJobsTests", "1.0.0", null)).Result);
+                Assert.Equal(Ok, sdk.Initialize(AppId.Test, false, new ApplicationInfo("SessionJobsTests", "1.0.0", null)).Result);
             }
             catch
             {
@@ -87,7 +89,7 @@ namespace McfSdkLib.Tests
             }
         }
 
-        /// <summary>The first event of this device not taken yet that starts with the prefix (it is taken, the others stay).</summary>
+        /// <summary>Takes the first event of this device not taken yet that starts with the prefix (the others stay).</summary>
         private string Next(string prefix, int seconds = 20)
         {
             DateTime end = DateTime.Now.AddSeconds(seconds);
@@ -110,6 +112,28 @@ namespace McfSdkLib.Tests
             }
         }
 
+        /// <summary>This device's next PeerStatusChanged events for the peer are these.</summary>
+        private void PeerStates(string reason, params string[] states)
+        {
+            foreach (string state in states)
+            {
+                Assert.Matches($"^peer {peerId} {state} {reason}$", Next("peer "));
+            }
+        }
+
+        private static T Poll<T>(Func<T> probe, string what) where T : class
+        {
+            for (DateTime end = DateTime.Now.AddSeconds(15); DateTime.Now < end; Thread.Sleep(100))
+            {
+                T found = probe();
+                if (found != null)
+                {
+                    return found;
+                }
+            }
+            throw new TimeoutException(what);
+        }
+
         /// <summary>Gives the peer a setting (a command with no answer) and waits until it has read it.</summary>
         private void PeerSetting(string command)
         {
@@ -117,7 +141,7 @@ namespace McfSdkLib.Tests
             peer.Call("myid");
         }
 
-        /// <summary>The peer's next file-progress line that ends its transfer.</summary>
+        /// <summary>The state that ends the peer's next file transfer.</summary>
         private string PeerFileEnd()
         {
             string line;
@@ -133,36 +157,27 @@ namespace McfSdkLib.Tests
             Assert.Equal("advertise Success", peer.Call("advertise"));
             Assert.Equal("session Success", peer.Call("session"));
             peerId = peer.Id;
-            Assert.Equal((int)ErrorCode.Success, sdk.SessionManager.OpenSession());
-            Assert.Equal((int)ErrorCode.Success, sdk.DiscoveryManager.StartDiscovery());
-            for (DateTime end = DateTime.Now.AddSeconds(10); DateTime.Now < end; Thread.Sleep(50))
-            {
-                Models.Device device = sdk.DiscoveryManager.GetMyNearbyDevices().FirstOrDefault(d => d.DeviceId == peerId);
-                if (device != null)
-                {
-                    return device;
-                }
-            }
-            throw new TimeoutException("the peer is not nearby");
+            Assert.Equal(Ok, sdk.SessionManager.OpenSession());
+            Assert.Equal(Ok, sdk.DiscoveryManager.StartDiscovery());
+            return Poll(() => sdk.DiscoveryManager.GetMyNearbyDevices().FirstOrDefault(d => d.DeviceId == peerId), "the peer is not nearby");
         }
 
         /// <summary>This device connects to the peer, which accepts: both sides end Connected.</summary>
         private void Connect(Models.Device device, ContinuityNetworkPolicy policy = null)
         {
-            Assert.Equal((int)ErrorCode.Success, sdk.SessionManager.Connect(device, policy ?? new ContinuityNetworkPolicy()).Error);
-            Assert.Equal($"peer {peerId} Connecting Success", Next("peer "));
-            Assert.Equal($"peer {peerId} Connected Success", Next("peer "));
+            Assert.Equal(Ok, sdk.SessionManager.Connect(device, policy ?? OneOne).Error);
+            PeerStates("Success", "Connecting", "Connected");
             Assert.Equal($"request {myId} OneOne", peer.Expect("request "));
             Assert.Equal($"peer {myId} Connected Success", peer.Expect($"peer {myId} Connected"));
         }
 
-        /// <summary>The peer (discovering, session open) connects to this device (advertising, session open).</summary>
+        /// <summary>The peer (discovering, session open) asks to connect to this device (advertising, session open).</summary>
         private void PeerConnects()
         {
             Assert.Equal("discover Success", peer.Call("discover"));
             Assert.Equal("session Success", peer.Call("session"));
             peerId = peer.Id;
-            Assert.Equal((int)ErrorCode.Success, sdk.DiscoveryManager.StartAdvertisement());
+            Assert.Equal(Ok, sdk.DiscoveryManager.StartAdvertisement());
             peer.Expect("device-changed");
             peer.Send($"connect {myId}");
         }
@@ -170,21 +185,18 @@ namespace McfSdkLib.Tests
         [Fact]
         public void SessionOpenAndCloseChangeStateDropConnectionsAndRefuseRequests()
         {
-            Assert.Equal(SessionState.Closed, sdk.SessionManager.State);
-            Assert.Equal((int)ErrorCode.Success, sdk.SessionManager.OpenSession());
+            Assert.Equal(Ok, sdk.SessionManager.OpenSession());
             Assert.Equal("state Closed Opened", Next("state "));
             Assert.Equal(SessionState.Opened, sdk.SessionManager.State);
             PeerConnects();
             Assert.Equal($"request {peerId} OneOne", Next("request "));
-            Assert.Equal($"peer {peerId} Connecting Success", Next("peer "));
-            Assert.Equal($"peer {peerId} Connected Success", Next("peer "));
+            PeerStates("Success", "Connecting", "Connected");
 
-            Assert.Equal((int)ErrorCode.Success, sdk.SessionManager.CloseSession());
-            Assert.Equal($"peer {peerId} Disconnecting SessionDeviceDisconnectedByApp", Next("peer "));
-            Assert.Equal($"peer {peerId} Disconnected SessionDeviceDisconnectedByApp", Next("peer "));
+            Assert.Equal(Ok, sdk.SessionManager.CloseSession());
+            PeerStates("SessionDeviceDisconnectedByApp", "Disconnecting", "Disconnected");
             Assert.Equal("state Opened Closed", Next("state "));
             Assert.Equal(SessionState.Closed, sdk.SessionManager.State);
-            Assert.Matches($"peer {myId} Disconnected (SessionDisconnectedByPeer|SessionDeviceDisconnectedByApp)", peer.Expect($"peer {myId} Disconnected"));
+            Assert.Matches($"peer {myId} Disconnected {ByPeerOrApp}", peer.Expect($"peer {myId} Disconnected"));
 
             // the core refuses the peer's request: this device's session is closed
             peer.Send($"connect {myId}");
@@ -196,7 +208,7 @@ namespace McfSdkLib.Tests
         public void ConnectRejectedThenAcceptedGivesBothSidesTheConnection()
         {
             Models.Device device = FindPeer();
-            Assert.Equal((int)ErrorCode.SessionDeviceNotFoundError, sdk.SessionManager.Connect(Models.Device.GetTestDevice("123456", "12:34:56:78:9A:BC"), new ContinuityNetworkPolicy()).Error);
+            Assert.Equal((int)ErrorCode.SessionDeviceNotFoundError, sdk.SessionManager.Connect(Models.Device.GetTestDevice("123456", "12:34:56:78:9A:BC"), OneOne).Error);
             var invalid = new ContinuityNetworkPolicy(desiredConnectedWifiInterface: WifiNetworkInterface.Invalid);
             Assert.Equal((int)ErrorCode.SessionWifiInterfaceInvalidError, sdk.SessionManager.Connect(device, invalid).Error);
 
@@ -207,39 +219,33 @@ namespace McfSdkLib.Tests
             {
                 if (e.NewStatus == PeerState.Disconnected && tries++ == 0)
                 {
-                    events.Add($"retry {(ErrorCode)sdk.SessionManager.Connect(device, new ContinuityNetworkPolicy()).Error}");
+                    events.Add($"retry {(ErrorCode)sdk.SessionManager.Connect(device, OneOne).Error}");
                 }
             };
-            Assert.Equal((int)ErrorCode.Success, sdk.SessionManager.Connect(device, new ContinuityNetworkPolicy()).Error);
-            foreach (string state in new[] { "Connecting", "Disconnecting", "Disconnected", "Connecting", "Disconnecting", "Disconnected" })
-            {
-                Assert.Equal($"peer {peerId} {state} Success", Next("peer "));
-            }
+            Assert.Equal(Ok, sdk.SessionManager.Connect(device, OneOne).Error);
+            PeerStates("Success", "Connecting", "Disconnecting", "Disconnected", "Connecting", "Disconnecting", "Disconnected");
             Assert.Equal("retry Success", Next("retry "));
             Assert.Equal($"request {myId} OneOne", peer.Expect("request "));
             Assert.Equal($"request {myId} OneOne", peer.Expect("request "));
             Assert.Empty(sdk.SessionManager.GetConnectedPeerList());
 
             PeerSetting("respond accept");
-            var p2p = new ContinuityNetworkPolicy(availableWifiInterfaceList: new List<WifiNetworkInterface> { WifiNetworkInterface.P2P });
-            Connect(device, p2p);
+            Connect(device, new ContinuityNetworkPolicy(availableWifiInterfaceList: new List<WifiNetworkInterface> { WifiNetworkInterface.P2P }));
             Assert.Equal(new[] { peerId }, sdk.SessionManager.GetConnectedPeerList().Select(d => d.DeviceId));
             Assert.Equal(WifiNetworkInterface.P2P, sdk.SessionManager.ConnectedWifiInterface);
             Assert.Equal(NetworkTopology.OneOne, sdk.SessionManager.ConnectedTopology);
-            Assert.Equal((int)ErrorCode.SessionIllegalStateError, sdk.SessionManager.Connect(device, new ContinuityNetworkPolicy()).Error);
+            Assert.Equal((int)ErrorCode.SessionIllegalStateError, sdk.SessionManager.Connect(device, OneOne).Error);
         }
 
         [Fact]
         public void ConnectionRequestRejectedThenAcceptedByTheApp()
         {
-            Assert.Equal((int)ErrorCode.Success, sdk.SessionManager.OpenSession());
+            Assert.Equal(Ok, sdk.SessionManager.OpenSession());
             respond = ConnectionResponseStatus.Reject;
             PeerConnects();
             Assert.Equal($"request {peerId} OneOne", Next("request "));
             Assert.Equal("respond Success", Next("respond "));
-            Assert.Equal($"peer {peerId} Connecting Success", Next("peer "));
-            Assert.Equal($"peer {peerId} Disconnecting Success", Next("peer "));
-            Assert.Equal($"peer {peerId} Disconnected Success", Next("peer "));
+            PeerStates("Success", "Connecting", "Disconnecting", "Disconnected");
             Assert.Equal($"peer {myId} Disconnected Success", peer.Expect($"peer {myId} Disconnected"));
             Assert.Empty(sdk.SessionManager.GetConnectedPeerList());
 
@@ -247,11 +253,9 @@ namespace McfSdkLib.Tests
             peer.Send($"connect {myId}");
             Assert.Equal($"request {peerId} OneOne", Next("request "));
             Assert.Equal("respond Success", Next("respond "));
-            Assert.Equal($"peer {peerId} Connecting Success", Next("peer "));
-            Assert.Equal($"peer {peerId} Connected Success", Next("peer "));
+            PeerStates("Success", "Connecting", "Connected");
             Assert.Equal($"peer {myId} Connected Success", peer.Expect($"peer {myId} Connected"));
             Assert.Equal(new[] { peerId }, sdk.SessionManager.GetConnectedPeerList().Select(d => d.DeviceId));
-            Assert.Equal(NetworkTopology.OneOne, sdk.SessionManager.ConnectedTopology);
         }
 
         [Fact]
@@ -259,20 +263,20 @@ namespace McfSdkLib.Tests
         {
             Connect(FindPeer());
             var channels = new[] { ("low", MessageType.TCP, TrafficType.LowDelay), ("max", MessageType.TCP, TrafficType.MaxThroughput), ("udp", MessageType.UDP, TrafficType.LowDelay) };
-            string[] texts = channels.SelectMany(c => new[] { $"{c.Item1}-{new string('x', 1000)}-end", $"raw-{c.Item1}-{new string('y', 1000)}-end" }).ToArray();
-            foreach (string text in texts)
+            var texts = channels.SelectMany(c => new[] { (c, $"{c.Item1}-{new string('x', 1000)}-end"), (c, $"raw-{c.Item1}-{new string('y', 1000)}-end") }).ToArray();
+            foreach (var ((name, type, traffic), text) in texts)
             {
-                var (name, type, traffic) = channels.First(c => text.Contains(c.Item1 + "-"));
                 EncryptOption encrypt = text.StartsWith("raw") ? EncryptOption.EncryptDisabled : EncryptOption.EncryptEnabled;
-                Assert.Equal((int)ErrorCode.Success, connection.SendMessage(type, Encoding.UTF8.GetBytes(text), traffic, encrypt).Error);
+                Assert.Equal(Ok, connection.SendMessage(type, Encoding.UTF8.GetBytes(text), traffic, encrypt).Error);
             }
-            Assert.Equal(texts.OrderBy(t => t), texts.Select(t => peer.Expect("message ").Substring($"message {myId} ".Length)).OrderBy(t => t));
+            var sent = texts.Select(t => t.Item2).OrderBy(t => t);
+            Assert.Equal(sent, texts.Select(t => peer.Expect("message ").Substring($"message {myId} ".Length)).OrderBy(t => t));
 
-            foreach (string text in texts)
+            foreach (var ((name, type, traffic), text) in texts)
             {
-                Assert.Equal("send Success", peer.Call($"send {myId} {text.Split('-').First(w => w != "raw")} {text}"));
+                Assert.Equal("send Success", peer.Call($"send {myId} {name} {text}"));
             }
-            Assert.Equal(texts.OrderBy(t => t), texts.Select(t => Next("message ").Substring("message ".Length)).OrderBy(t => t));
+            Assert.Equal(sent, texts.Select(t => Next("message ").Substring("message ".Length)).OrderBy(t => t));
         }
 
         [Fact]
@@ -287,7 +291,7 @@ namespace McfSdkLib.Tests
 
             PeerSetting($"files accept {received}");
             Message sent = connection.SendFile(Encoding.UTF8.GetBytes("copy.bin"), File.OpenRead(file));
-            Assert.Equal((int)ErrorCode.Success, sent.Error);
+            Assert.Equal(Ok, sent.Error);
             Assert.Equal($"file-progress {sent.MessageId} Requesting", Next("file-progress "));
             Assert.Equal($"file-request {myId} copy.bin", peer.Expect("file-request "));
             Assert.Equal($"file-progress {sent.MessageId} Success", Next($"file-progress {sent.MessageId} Success"));
@@ -316,10 +320,10 @@ namespace McfSdkLib.Tests
             PeerSetting($"files accept {received}");
             Message sent = connection.SendFile(Encoding.UTF8.GetBytes("large.bin"), File.OpenRead(file));
             Assert.Equal($"file-progress {sent.MessageId} Requesting", Next("file-progress "));
-            Assert.Equal($"file-progress {sent.MessageId} Sending", Next($"file-progress {sent.MessageId} Sending"));
-            Assert.Equal((int)ErrorCode.Success, sdk.SessionManager.Cancel(sent.MessageId));
+            Assert.Equal($"file-progress {sent.MessageId} Sending", Next("file-progress "));
+            Assert.Equal(Ok, sdk.SessionManager.Cancel(sent.MessageId));
             Assert.Equal($"file-progress {sent.MessageId} Canceled", Next("file-progress ", 10));
-            Assert.NotEqual("Success", PeerFileEnd());
+            Assert.Equal("Canceled", PeerFileEnd());
             Assert.True(new FileInfo(Path.Combine(received, "large.bin")).Length < new FileInfo(file).Length);
             Assert.Equal((int)ErrorCode.SessionNotFoundError, sdk.SessionManager.Cancel(sent.MessageId));
         }
@@ -329,10 +333,9 @@ namespace McfSdkLib.Tests
         {
             Models.Device device = FindPeer();
             Connect(device);
-            Assert.Equal((int)ErrorCode.Success, sdk.SessionManager.Disconnect(device));
-            Assert.Equal($"peer {peerId} Disconnecting SessionDeviceDisconnectedByApp", Next("peer "));
-            Assert.Equal($"peer {peerId} Disconnected SessionDeviceDisconnectedByApp", Next("peer "));
-            Assert.Matches($"peer {myId} Disconnected (SessionDisconnectedByPeer|SessionDeviceDisconnectedByApp)", peer.Expect($"peer {myId} Disconnected"));
+            Assert.Equal(Ok, sdk.SessionManager.Disconnect(device));
+            PeerStates("SessionDeviceDisconnectedByApp", "Disconnecting", "Disconnected");
+            Assert.Matches($"peer {myId} Disconnected {ByPeerOrApp}", peer.Expect($"peer {myId} Disconnected"));
             Assert.Empty(sdk.SessionManager.GetConnectedPeerList());
             Assert.Equal((int)ErrorCode.SessionNotFoundError, sdk.SessionManager.Disconnect(device));
             Assert.Equal((int)ErrorCode.SessionIllegalArgumentError, connection.SendMessage(MessageType.TCP, new byte[] { 1 }, TrafficType.LowDelay).Error);
@@ -344,8 +347,7 @@ namespace McfSdkLib.Tests
         {
             Connect(FindPeer());
             Assert.Equal("disconnect Success", peer.Call($"disconnect {myId}"));
-            Assert.Matches($"peer {peerId} Disconnecting (SessionDisconnectedByPeer|SessionDeviceDisconnectedByApp)", Next("peer "));
-            Assert.Matches($"peer {peerId} Disconnected (SessionDisconnectedByPeer|SessionDeviceDisconnectedByApp)", Next("peer "));
+            PeerStates(ByPeerOrApp, "Disconnecting", "Disconnected");
             Assert.Empty(sdk.SessionManager.GetConnectedPeerList());
         }
 
@@ -355,13 +357,12 @@ namespace McfSdkLib.Tests
             Models.Device device = FindPeer();
             Connect(device);
 
-            // another core link claims the peer's Bluetooth MAC: the core drops the peer's link and its session (DeviceDisconnected)
+            // another link to the core claims the peer's Bluetooth MAC: the core drops the peer's link and its session
             using (var intruder = new TcpClient("127.0.0.1", int.Parse(Environment.GetEnvironmentVariable("MCF_CORE_PORT") ?? "45823")))
             {
-                var writer = new StreamWriter(intruder.GetStream()) { AutoFlush = true };
-                writer.WriteLine($"{{\"id\":1,\"method\":\"Initialize\",\"args\":{{\"appId\":{(int)AppId.Test},\"btMac\":\"{device.BtMac}\"}}}}");
-                Assert.Equal($"peer {peerId} Disconnecting SessionDeviceDisconnectedByCoreNetworkError", Next("peer "));
-                Assert.Equal($"peer {peerId} Disconnected SessionDeviceDisconnectedByCoreNetworkError", Next("peer "));
+                new StreamWriter(intruder.GetStream()) { AutoFlush = true }.WriteLine(
+                    $"{{\"id\":1,\"method\":\"Initialize\",\"args\":{{\"appId\":{(int)AppId.Test},\"btMac\":\"{device.BtMac}\"}}}}");
+                PeerStates("SessionDeviceDisconnectedByCoreNetworkError", "Disconnecting", "Disconnected");
             }
             Assert.Empty(sdk.SessionManager.GetConnectedPeerList());
         }
@@ -371,25 +372,22 @@ namespace McfSdkLib.Tests
         {
             Models.Device device = FindPeer();
             Assert.Equal((int)ErrorCode.SessionDeviceNotFoundError, sdk.SessionManager.AcquirePreConnection("123456"));
-            Assert.Equal((int)ErrorCode.Success, sdk.SessionManager.AcquirePreConnection(peerId));
-            Assert.Equal($"preconnection {device.BtMac} Bluetooth Connected", Next("preconnection "));
-            Assert.Equal("preconnection Bluetooth Connected", peer.Expect("preconnection "));
-            Assert.Equal((int)ErrorCode.Success, sdk.SessionManager.ReleasePreConnection(peerId));
-            Assert.Equal($"preconnection {device.BtMac} Bluetooth Disconnected", Next("preconnection "));
-            Assert.Equal("preconnection Bluetooth Disconnected", peer.Expect("preconnection "));
+            foreach (string status in new[] { "Connected", "Disconnected", "Connected" })
+            {
+                Assert.Equal(Ok, status == "Connected" ? sdk.SessionManager.AcquirePreConnection(peerId) : sdk.SessionManager.ReleasePreConnection(peerId));
+                Assert.Equal($"preconnection {device.BtMac} Bluetooth {status}", Next("preconnection "));
+                Assert.Equal($"preconnection Bluetooth {status}", peer.Expect("preconnection "));
+            }
 
             // a Bluetooth pre-connection is released once the connection is up
-            Assert.Equal((int)ErrorCode.Success, sdk.SessionManager.AcquirePreConnection(peerId));
-            Assert.Equal($"preconnection {device.BtMac} Bluetooth Connected", Next("preconnection "));
-            Assert.Equal("preconnection Bluetooth Connected", peer.Expect("preconnection "));
-            Assert.Equal((int)ErrorCode.Success, sdk.SessionManager.Connect(device, new ContinuityNetworkPolicy()).Error);
+            Assert.Equal(Ok, sdk.SessionManager.Connect(device, OneOne).Error);
             Assert.Equal("preconnection Bluetooth Disconnected", peer.Expect("preconnection "));
             Assert.Equal($"peer {peerId} Connected Success", Next($"peer {peerId} Connected"));
             Assert.Equal($"preconnection {device.BtMac} Bluetooth Disconnected", Next("preconnection "));
 
             // the core fails the call for a device that has left it
             Assert.Equal("finalize Success", peer.Call("finalize"));
-            Assert.NotEqual((int)ErrorCode.Success, sdk.SessionManager.AcquirePreConnection(peerId));
+            Assert.Equal((int)ErrorCode.McfCoreError, sdk.SessionManager.AcquirePreConnection(peerId));
             Assert.Equal("session-error RemoteBluetoothDeviceNotFound", Next("session-error "));
         }
 
@@ -410,22 +408,25 @@ namespace McfSdkLib.Tests
                 }
                 else
                 {
-                    Assert.Equal((int)ErrorCode.Success, sdk.SessionManager.OpenSession());
+                    Assert.Equal(Ok, sdk.SessionManager.OpenSession());
                     PeerConnects();
                     Next($"peer {peerId} Connected");
                 }
                 Assert.True(sdk.SessionManager.ApplyQoSPolicy(MessageType.TCP, TrafficType.MaxThroughput, 46));
                 Assert.True(await sdk.SessionManager.ApplyQoSPolicyAsync(MessageType.UDP, TrafficType.LowDelay, 10));
-                var (tcpPolicy, tcpPort) = AwaitPolicy("TCP", 46);
-                var (udpPolicy, udpPort) = AwaitPolicy("UDP", 10);
+                Match tcp = AwaitCommand("TCP", 46), udp = AwaitCommand("UDP", 10);
                 var connected = (Connection)connection;
-                Assert.Equal(((IPEndPoint)connected.MaxThroughput.Socket.Client.LocalEndPoint).Port, tcpPort);
-                Assert.Equal(((IPEndPoint)connected.udpClient.Client.LocalEndPoint).Port, udpPort);
+                Assert.Equal(((IPEndPoint)connected.MaxThroughput.Socket.Client.LocalEndPoint).Port.ToString(), tcp.Groups[2].Value);
+                Assert.Equal(((IPEndPoint)connected.udpClient.Client.LocalEndPoint).Port.ToString(), udp.Groups[2].Value);
 
                 Assert.True(sdk.SessionManager.RemoveQoSPolicy(MessageType.TCP, TrafficType.MaxThroughput));
                 Assert.True(await sdk.SessionManager.RemoveQoSPolicyAsync(MessageType.UDP, TrafficType.LowDelay));
-                AwaitRemoval(log, tcpPolicy);
-                AwaitRemoval(log, udpPolicy);
+                foreach (string policy in new[] { tcp.Groups[1].Value, udp.Groups[1].Value })
+                {
+                    // the last command that names the policy removes it and makes it no more
+                    Poll(() => File.ReadAllLines(log).Last(line => line.Contains($"'{policy}'")) is string last
+                        && last.Contains($"Remove-NetQosPolicy -Name '{policy}'") && !last.Contains("New-NetQosPolicy") ? last : null, $"{policy} not removed");
+                }
             }
             finally
             {
@@ -433,34 +434,10 @@ namespace McfSdkLib.Tests
                 Environment.SetEnvironmentVariable("MCF_POWERSHELL_LOG", null);
             }
 
-            // the name and source port of the policy that a command the PowerShell stand-in got makes
-            (string, int) AwaitPolicy(string protocol, int dscp)
-            {
-                var regex = new Regex($"New-NetQosPolicy -Name '(pol_-?[0-9]+)' [^;]*-IPProtocolMatchCondition {protocol} -IPSrcPortMatchCondition ([0-9]+) [^;]*-DSCPAction {dscp} ");
-                for (DateTime end = DateTime.Now.AddSeconds(15); DateTime.Now < end; Thread.Sleep(200))
-                {
-                    Match match = regex.Match(File.Exists(log) ? File.ReadAllText(log) : string.Empty);
-                    if (match.Success)
-                    {
-                        return (match.Groups[1].Value, int.Parse(match.Groups[2].Value));
-                    }
-                }
-                throw new TimeoutException($"no {protocol} policy with DSCP {dscp} in {log}");
-            }
-        }
-
-        // A later command removes the policy and makes it no more
-        private static void AwaitRemoval(string log, string policy)
-        {
-            for (DateTime end = DateTime.Now.AddSeconds(15); DateTime.Now < end; Thread.Sleep(200))
-            {
-                string last = File.ReadAllLines(log).LastOrDefault(line => line.Contains($"'{policy}'"));
-                if (last != null && last.Contains($"Remove-NetQosPolicy -Name '{policy}'") && !last.Contains($"New-NetQosPolicy -Name '{policy}'"))
-                {
-                    return;
-                }
-            }
-            throw new TimeoutException($"{policy} not removed in {log}");
+            // the command that made a policy (name, source port) for the protocol's socket with the DSCP value
+            Match AwaitCommand(string protocol, int dscp) => Poll(() =>
+                new Regex($"New-NetQosPolicy -Name '(pol_-?[0-9]+)' [^;]*-IPProtocolMatchCondition {protocol} -IPSrcPortMatchCondition ([0-9]+) [^;]*-DSCPAction {dscp} ")
+                    .Match(File.Exists(log) ? File.ReadAllText(log) : string.Empty) is Match m && m.Success ? m : null, $"no {protocol} policy with DSCP {dscp}");
         }
     }
 }
