@@ -11,59 +11,24 @@ namespace McfSdkLib.Support
     /// </summary>
     internal static class PowerSettingsNotification
     {
-        private static readonly object lockObj = new object();
-        private static EventHandler<bool> displayStateChanged;
-        private static bool systemEventsHooked;
+        internal static event EventHandler<bool> DisplayStateChanged;
 
-        internal static event EventHandler<bool> DisplayStateChanged
+        static PowerSettingsNotification()
         {
-            add
-            {
-                lock (lockObj)
-                {
-                    displayStateChanged += value;
-                    HookSystemEvents(displayStateChanged != null);
-                }
-            }
-            remove
-            {
-                lock (lockObj)
-                {
-                    displayStateChanged -= value;
-                    HookSystemEvents(displayStateChanged != null);
-                }
-            }
-        }
-
-        internal static void OnDisplayStateChanged(bool isDisplayOn)
-        {
-            displayStateChanged?.Invoke(null, isDisplayOn);
-        }
-
-        private static void HookSystemEvents(bool hook)
-        {
-            if (hook == systemEventsHooked)
-            {
-                return;
-            }
-
             try
             {
-                if (hook)
-                {
-                    SystemEvents.PowerModeChanged += OnPowerModeChanged;
-                }
-                else
-                {
-                    SystemEvents.PowerModeChanged -= OnPowerModeChanged;
-                }
-                systemEventsHooked = hook;
+                SystemEvents.PowerModeChanged += OnPowerModeChanged;
             }
             catch (Exception ex)
             {
                 // No power events on this system: the display state is only given by OnDisplayStateChanged
                 Logger.LogInfo($"Power events unavailable: {ex.Message}");
             }
+        }
+
+        internal static void OnDisplayStateChanged(bool isDisplayOn)
+        {
+            DisplayStateChanged?.Invoke(null, isDisplayOn);
         }
 
         private static void OnPowerModeChanged(object sender, PowerModeChangedEventArgs e)

@@ -38,10 +38,6 @@ namespace McfSdkLib.Support
             filledSlots = new SemaphoreSlim(0, capacity);
         }
 
-        internal int Capacity => slots.Length;
-
-        internal int Count => filledSlots.CurrentCount;
-
         /// <param name="timeout">in milliseconds</param>
         internal ref T AcquireWriteBuffer(int timeout)
         {
