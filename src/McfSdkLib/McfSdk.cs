@@ -113,6 +113,8 @@ namespace McfSdkLib
                 return (int)ErrorCode.FinalizeUnavailableError;
             }
 
+            StreamServer?.Close();
+
             if (SessionManager?.State == Session.States.SessionState.Opened)
             {
                 SessionManager.CloseSession();

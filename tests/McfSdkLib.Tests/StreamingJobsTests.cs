@@ -81,6 +81,12 @@ namespace McfSdkLib.Tests
 
             Call(a, "stream close", "stream Success", @"stream-status \w+ Closed"); // Connected, or Opened if the stopped client left first
             b.Expect("rtp-status Connect Stop StreamClientStatusServerStopped", Seconds);
+
+            // Finalize closes the server left open: after a new Initialize it opens again
+            Call(a, "stream open", "stream Success", "stream-status Closed Opened - Success");
+            Assert.Equal("finalize Success", a.Call("finalize"));
+            Assert.Equal("init Success", a.Call("init"));
+            Assert.Equal("stream Success", a.Call("stream open"));
         }
 
         [Fact]
