@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -87,6 +88,8 @@ namespace McfSdkLib.Tests
             Assert.Equal("finalize Success", a.Call("finalize"));
             Assert.Equal("init Success", a.Call("init"));
             Assert.Equal("stream Success", a.Call("stream open"));
+            Assert.Equal("finalize Success", a.Call("finalize"));
+            Assert.Throws<SocketException>(() => new TcpClient("localhost", 8086)); // nothing left listening
         }
 
         [Fact]
