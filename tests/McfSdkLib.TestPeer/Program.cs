@@ -199,8 +199,15 @@ internal static class Program
         connection.FileTransferRequestReceived += (sender, e) =>
         {
             Print($"file-request {connection.Device.DeviceId} {Encoding.UTF8.GetString(e.FileInfo)}");
-            bool accept = files == "accept";
-            e.ResponseFileTransferRequest(accept, accept ? File.Create(Path.Combine(fileFolder, Encoding.UTF8.GetString(e.FileInfo))) : null);
+            bool accept = files != "deny";
+            System.IO.Stream output = accept ? File.Create(Path.Combine(fileFolder, Encoding.UTF8.GetString(e.FileInfo))) : null;
+            // "retry": confirms with no stream first, then answers again with one
+            ErrorCode first = files == "retry" ? (ErrorCode)e.ResponseFileTransferRequest(true, null) : ErrorCode.Success;
+            e.ResponseFileTransferRequest(accept, output);
+            if (files == "retry")
+            {
+                Print($"file-answer {first}");
+            }
         };
     }
 }

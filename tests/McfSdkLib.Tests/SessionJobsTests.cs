@@ -304,6 +304,14 @@ namespace McfSdkLib.Tests
             Assert.Equal($"file-progress {sent.MessageId} Requesting", Next("file-progress "));
             Assert.Equal($"file-progress {sent.MessageId} Denied", Next("file-progress "));
             Assert.False(File.Exists(Path.Combine(received, "denied.bin")));
+
+            // a confirmation with no stream to write to is refused, and the app's second answer takes the file
+            PeerSetting($"files retry {received}");
+            sent = connection.SendFile(Encoding.UTF8.GetBytes("again.bin"), File.OpenRead(file));
+            Assert.Equal("file-answer SessionIllegalArgumentError", peer.Expect("file-answer "));
+            Assert.Equal($"file-progress {sent.MessageId} Success", Next($"file-progress {sent.MessageId} Success"));
+            Assert.Equal("Success", PeerFileEnd());
+            Assert.True(bytes.SequenceEqual(File.ReadAllBytes(Path.Combine(received, "again.bin"))));
         }
 
         [Fact]

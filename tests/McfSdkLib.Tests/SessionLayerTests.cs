@@ -9,14 +9,18 @@ using System.Threading.Tasks;
 using Google.Protobuf;
 using McfSdkLib.Models.Enums;
 using McfSdkLib.Models.Policy;
+using McfSdkLib.Session;
+using McfSdkLib.Session.Connections;
 using McfSdkLib.Session.Connections.Authentication;
 using McfSdkLib.Session.Connections.Authentication.Packet;
 using McfSdkLib.Session.Connections.Helpers;
+using McfSdkLib.Session.Connections.Sockets;
 using McfSdkLib.Session.Connections.States;
 using McfSdkLib.Session.Encryptions;
 using McfSdkLib.Session.Helpers;
 using McfSdkLib.Session.IO;
 using McfSdkLib.Session.Packet;
+using McfSdkLib.Session.Packet.Streaming;
 using McfSdkLib.Support;
 using Xunit;
 
@@ -116,6 +120,59 @@ namespace McfSdkLib.Tests
 
             Assert.Equal(packet, received);
             Assert.Null(ConnectionHelper.TryParseContinuityPacket(accepted.GetStream()));
+        }
+
+        [Fact]
+        public async Task CommandsSentDuringALargeMessageFollowItWhole()
+        {
+            var (accepted, connected) = await SocketPairAsync();
+            accepted.ReceiveBufferSize = 1 << 16;
+            var socket = new LowDelayConnectionSocket(new SessionContext(null));
+            socket.SetSocketProperties(connected);
+            byte[] sessionKey = CryptographyHelper.CreateSessionKey();
+            socket.nonce = CryptographyHelper.CreateIvBytes();
+
+            socket.SendMessage(new byte[16 << 20], e => { }, sessionKey, 1, EncryptOption.EncryptDisabled);
+            await Task.Delay(200); // the message fills the socket's buffers
+            for (int i = 0; i < 10; i++)
+            {
+                Assert.True(socket.SendStreamingCommand(new ServerInfoRequestPacket(), sessionKey));
+            }
+
+            accepted.ReceiveTimeout = 5000;
+            var packets = new List<ContinuityPacket>();
+            for (int i = 0; i < 11; i++)
+            {
+                packets.Add(ContinuityPacket.Parser.ParseDelimitedFrom(accepted.GetStream()));
+            }
+            Assert.Equal(16 << 20, packets[0].Payload.Length);
+            Assert.All(packets.GetRange(1, 10), p => Assert.Equal((int)PacketType.Streaming, p.Type));
+            connected.Close();
+        }
+
+        [Fact]
+        public async Task FileToAnUnreachablePeerEndsWithAnError()
+        {
+            var (accepted, connected) = await SocketPairAsync();
+            var sessionContext = new SessionContext(null);
+            var lowDelay = new LowDelayConnectionSocket(sessionContext);
+            lowDelay.SetSocketProperties(connected);
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var closed = (IPEndPoint)listener.LocalEndpoint;
+            listener.Stop(); // nothing listens on its port any more
+            var context = new ConnectionContext(sessionContext, Models.Device.GetTestDevice("123456", "12:34:56:78:9A:BC"))
+                { EndPoint = closed, SessionKey = CryptographyHelper.CreateSessionKey() };
+            var messages = new MessageManager(context, sessionContext);
+            var sent = new TaskCompletionSource<MessageSentEventArgs>();
+
+            int id = messages.SendFile(new byte[] { 1 }, new MemoryStream(), e => sent.TrySetResult(e), lowDelay).MessageId;
+
+            Assert.Same(sent.Task, await Task.WhenAny(sent.Task, Task.Delay(5000)));
+            Assert.Equal(id, sent.Task.Result.Id);
+            Assert.NotEqual(ErrorCode.Success, sent.Task.Result.Error);
+            Assert.Empty(messages.MessageCancellationTokens);
+            connected.Close();
         }
 
         [Fact]

@@ -75,7 +75,10 @@ namespace McfSdkLib.Session
             finally
             {
                 Logger.LogInfo("UDP listener not running");
-                _isRunning = false;
+                if (thread == Thread.CurrentThread) // after Stop, a Start may have set it for the next thread
+                {
+                    _isRunning = false;
+                }
             }
         }
 

@@ -28,7 +28,7 @@ namespace McfSdkLib.Session.IO
 
             if (confirm && outputStream == null)
             {
-                returnValue = ErrorCode.SessionIllegalArgumentError;
+                return (int)ErrorCode.SessionIllegalArgumentError;
             }
 
             FileStream = outputStream;

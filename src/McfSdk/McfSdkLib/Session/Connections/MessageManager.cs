@@ -50,7 +50,7 @@ namespace McfSdkLib.Session.Connections
 
         internal int NextMessageId()
         {
-            return ++messageCounter;
+            return Interlocked.Increment(ref messageCounter);
         }
 
         internal void CloseFileManager() {
@@ -104,7 +104,11 @@ namespace McfSdkLib.Session.Connections
                 await _fileManager.SendFileAsync(fileId, fileInfo, fileStream, tcpClient,
                     ConnectionContext.SessionKey, nonceB, encryptionType, sendFileCompleteCallback,
                     tokenSource.Token);
-            });
+            }).ContinueWith(task =>
+            {
+                Logger.LogException(task.Exception?.InnerException);
+                sendFileCompleteCallback(new MessageSentEventArgs(fileId, false, ErrorCode.SessionSocketError, task.Exception?.InnerException.ToString()));
+            }, TaskContinuationOptions.OnlyOnFaulted);
 
             return (Message)fileId;
         }

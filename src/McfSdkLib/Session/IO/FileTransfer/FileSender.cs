@@ -231,7 +231,7 @@ namespace McfSdkLib.Session.IO.FileTransfer
             );
             dataSenderRunnerEnded.TryRemove(id, out var b);
 
-            return error;
+            return error.Succeeded() ? tasks[1].Result : error;
         }
         private Task<ErrorCode> StartReaderAndEncryptionRunner(
             RingBuffer<ContinuityPacket> packetRingBuffer,
@@ -248,6 +248,7 @@ namespace McfSdkLib.Session.IO.FileTransfer
 
                 ICryptography encryption = Cryptography.CreateCryptography(encryptionType, nonce);
                 bool ringBufferTimeout = false;
+                ErrorCode error = ErrorCode.Success;
 
                 for (long totalBytesRead = 0; totalBytesRead < maxByteCount;)
                 {
@@ -262,7 +263,12 @@ namespace McfSdkLib.Session.IO.FileTransfer
 
                     byte[] encryptedData = encryption.Encrypt(fileStreamBuffer, bytesRead, sessionKey);
                     if (encryptedData == null)
-                        return ErrorCode.SessionAuthenticationError;
+                    {
+                        // the sender still gets the end-of-stream below
+                        error = ErrorCode.SessionAuthenticationError;
+                        fileTransferProgressManager.SetAsFailed(id);
+                        break;
+                    }
 
                     ref ContinuityPacket newPacket =
                         ref packetRingBuffer.AcquireWriteBuffer(FileTransferConfiguration.RINGBUFFER_TIMEOUT);
@@ -304,7 +310,7 @@ namespace McfSdkLib.Session.IO.FileTransfer
                 }
 
                 Logger.LogInfo(string.Format("{0}: Data reader and encryption runner ended", id));
-                return ErrorCode.Success;
+                return error;
             });
         }
 

@@ -185,7 +185,13 @@ namespace McfSdkLib.Session.Connections.Sockets
                 return false;
             }
 
-            Task.Run(()=> new ContinuityPacket { Id = id, Type = (int)packetType, Payload = ByteString.CopyFrom(payload) }.WriteDelimitedTo(stream));
+            Task.Run(() =>
+            {
+                lock (lockObj)
+                {
+                    new ContinuityPacket { Id = id, Type = (int)packetType, Payload = ByteString.CopyFrom(payload) }.WriteDelimitedTo(stream);
+                }
+            });
             return true;
         }
 
@@ -371,9 +377,10 @@ namespace McfSdkLib.Session.Connections.Sockets
 
         private async Task ReceivePacketAsync()
         {
-            while (await bufferOfPackets.OutputAvailableAsync())
+            BufferBlock<ContinuityPacket> buffer = bufferOfPackets; // a restart gives the next loop its own buffer
+            while (await buffer.OutputAvailableAsync())
             {
-                InvokeDataReceived(await bufferOfPackets.ReceiveAsync());
+                InvokeDataReceived(await buffer.ReceiveAsync());
             }
         }
 

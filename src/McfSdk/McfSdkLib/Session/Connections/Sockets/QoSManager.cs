@@ -75,12 +75,14 @@ namespace McfSdkLib.Session.Connections.Sockets
                     }
                     else if (conn.Applied)
                     {
-                        removePolicyList.Add(hash);
+                        lock (removePolicyList) removePolicyList.Add(hash);
                         conn.Applied = false;
                     }
                 }
 
-                foreach (var hash in this.removePolicyList)
+                int[] removals;
+                lock (removePolicyList) removals = removePolicyList.ToArray();
+                foreach (var hash in removals)
                 {
                     commands.Add(QoS.RemovePolicy($"pol_{hash}", true));
                 }
@@ -95,7 +97,7 @@ namespace McfSdkLib.Session.Connections.Sockets
                     Logger.LogError("No policies were applied this round!");
                 }
 
-                removePolicyList.Clear();
+                lock (removePolicyList) removePolicyList.RemoveRange(0, removals.Length); // the ones added meanwhile stay
             }
             catch (Exception ex)
             {
@@ -160,7 +162,7 @@ namespace McfSdkLib.Session.Connections.Sockets
             var hash = socket.GetHashCode();
             this.connections.TryRemove(hash, out var conn);
 
-            this.removePolicyList.Add(hash);
+            lock (removePolicyList) this.removePolicyList.Add(hash);
             this.changed = true;
 
             return true;
