@@ -162,6 +162,13 @@ namespace McfSdkLib.Logging
         {
             try
             {
+                // The logged-in user's own hive first: HKEY_USERS also holds the default and system profiles
+                if (Registry.GetValue(@"HKEY_CURRENT_USER\Software\Microsoft\Windows\CurrentVersion\Explorer\Shell Folders", "Local AppData", null) is string loggedInUserAppData
+                    && !string.IsNullOrWhiteSpace(loggedInUserAppData))
+                {
+                    return loggedInUserAppData;
+                }
+
                 List<string> userAppDatas = GetAppDataPathsFromWindowsRegistry();
 
                 if ((userAppDatas == null) || (userAppDatas.Count == 0))

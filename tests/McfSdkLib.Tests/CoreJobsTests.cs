@@ -390,8 +390,20 @@ namespace McfSdkLib.Tests
         [Fact]
         public async Task SimpleMessagesReachAListeningDeviceUpToTheSizeLimit()
         {
-            peer = Device.StartPeer();
+            // both devices log at Info level, where each message sent and received is logged, without its payload
             await Initialize();
+            Assert.Equal(Ok, sdk.Finalize());
+            string config = Path.Combine(Device.LocalState, "common-logger.json"), warn = File.ReadAllText(config);
+            File.WriteAllText(config, warn.Replace("\"MinLevel\": \"Warn\"", "\"MinLevel\": \"Info\""));
+            try
+            {
+                peer = Device.StartPeer();
+                await Initialize();
+            }
+            finally
+            {
+                File.WriteAllText(config, warn);
+            }
             SdkDevice target = Discover(peer);
             string myId = sdk.GetMyDevice().DeviceId;
             var sent = new Events<CoreResult>();
@@ -399,12 +411,18 @@ namespace McfSdkLib.Tests
             Message Send(string text) => sdk.SimpleMessageManager.SendSimpleMessage(target.DeviceId, Encoding.UTF8.GetBytes(text));
 
             Assert.Equal("listen Success", peer.Call("listen"));
-            foreach (string text in new[] { "hello", new string('x', 20000) })
+            string secret = "hello " + Guid.NewGuid().ToString("N");
+            int logged = Device.ReadLog().Length;
+            foreach (string text in new[] { secret, new string('x', 20000) })
             {
                 Assert.Equal(Ok, Send(text).Error);
                 Assert.Equal(CoreResult.Success, sent.Next());
                 Assert.Equal($"simple {myId} {text}", peer.Expect("simple "));
             }
+            string log = Device.ReadLog().Substring(logged);
+            Assert.DoesNotContain(secret, log);
+            Assert.Contains($"| Message length = {secret.Length}", log);
+            Assert.Contains($"; message length = {secret.Length}", log);
 
             Assert.Equal((int)ErrorCode.SimpleMessageSizeLimitExceededError, Send(new string('x', 20001)).Error);
 
@@ -431,8 +449,13 @@ namespace McfSdkLib.Tests
 
             var status = new Events<CoreResult>();
             resources.SetResourceInfoStatus += (sender, e) => status.Add(e.CoreResult);
-            Assert.Equal(ErrorCode.Success, resources.SetAppData(new JsonObject { ["layout"] = 2 }, 7));
-            Assert.Equal(CoreResult.Success, status.Next());
+            var appData = new JsonObject { ["layout"] = 2 };
+            foreach (int sequence in new[] { 7, 8 }) // the app updates its data with the same object
+            {
+                Assert.Equal(ErrorCode.Success, resources.SetAppData(appData, sequence));
+                Assert.Equal(CoreResult.Success, status.Next());
+            }
+            Assert.Equal("{\"layout\":2}", appData.ToJsonString());
 
             // The stand-in codes a version a.b.c.d as a*10^9 + b*10^6 + c*10^3 + d; the peer's app is 4.5.6, the core 1.13.0.0, SEP 15.0
             Assert.Equal((ErrorCode.Success, 4005006000L), resources.GetAppVersion(target));
@@ -465,19 +488,29 @@ namespace McfSdkLib.Tests
         [Fact]
         public async Task TheLogFileGetsTheSdkLines()
         {
-            string file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Packages",
-                "QUAVILORELECTRONICSCoLtd.QuavilorContinuityService_wyx1vj98g3asy", "LocalState", "MCFSDK_file.etl");
-            string app = "CoreJobsTests-" + Guid.NewGuid().ToString("N");
-            await Initialize(app);
-            Assert.Equal(Ok, sdk.Finalize());
-
-            string log;
-            using (var stream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
-            using (var reader = new StreamReader(stream))
+            // the user's own app data folder is taken, though the default profile's is found first among all profiles'
+            const string ShellFolders = @"Software\Microsoft\Windows\CurrentVersion\Explorer\Shell Folders";
+            foreach ((RegistryKey hive, string key, string folder) in new[] { (Registry.Users, @".DEFAULT\" + ShellFolders, Path.GetTempPath()),
+                (Registry.CurrentUser, ShellFolders, Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData)) })
             {
-                log = reader.ReadToEnd();
+                using (RegistryKey shellFolders = hive.CreateSubKey(key))
+                {
+                    shellFolders.SetValue("Local AppData", folder);
+                }
             }
-            string line = Assert.Single(log.Split('\n'), l => l.Contains($"Public API: Initialize (Test, runCore: False, {app} Version: 1.2.3"));
+            string app = "CoreJobsTests-" + Guid.NewGuid().ToString("N");
+            try
+            {
+                await Initialize(app);
+                Assert.Equal(Ok, sdk.Finalize());
+            }
+            finally
+            {
+                Registry.Users.DeleteSubKey(@".DEFAULT\" + ShellFolders, false);
+                Registry.CurrentUser.DeleteSubKey(ShellFolders, false);
+            }
+
+            string line = Assert.Single(Device.ReadLog().Split('\n'), l => l.Contains($"Public API: Initialize (Test, runCore: False, {app} Version: 1.2.3"));
             Assert.Contains("|WARN|", line);
             Assert.Contains("[Test] [WARN] [McfSdk] [Initialize:", line);
         }

@@ -67,6 +67,20 @@ namespace McfSdkLib.Tests
 
         internal string Id => Call("myid").Split(' ')[1];
 
+        /// <summary>The core package's folder where the SDK processes of this machine keep their log configuration and file.</summary>
+        internal static readonly string LocalState = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Packages",
+            "QUAVILORELECTRONICSCoLtd.QuavilorContinuityService_wyx1vj98g3asy", "LocalState");
+
+        /// <summary>The log file that every SDK process of this machine writes to.</summary>
+        internal static string ReadLog()
+        {
+            using (var stream = new FileStream(Path.Combine(LocalState, "MCFSDK_file.etl"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+            using (var reader = new StreamReader(stream))
+            {
+                return reader.ReadToEnd();
+            }
+        }
+
         internal void Send(string command)
         {
             process.StandardInput.WriteLine(command);

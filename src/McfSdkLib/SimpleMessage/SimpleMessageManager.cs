@@ -96,10 +96,9 @@ namespace McfSdkLib.SimpleMessage
         {
             Logger.LogDebug("[+]");
 
-            string messageString = message == null ? string.Empty : Encoding.ASCII.GetString(message);
             string maskedDeviceId = StringMasker.MaskDeviceId(deviceId);
 
-            Logger.LogInfo("Sending SimpleMessage | DeviceId: " + maskedDeviceId + " | Message = " + messageString);
+            Logger.LogInfo("Sending SimpleMessage | DeviceId: " + maskedDeviceId + " | Message length = " + (message?.Length ?? 0));
 
             var result = new Message();
 
@@ -135,7 +134,7 @@ namespace McfSdkLib.SimpleMessage
 
         private void OnMessageReceived(string deviceId, byte[] message)
         {
-            Logger.LogInfo("deviceId = " + StringMasker.MaskDeviceId(deviceId) + "; message = " + Encoding.ASCII.GetString(message));
+            Logger.LogInfo("deviceId = " + StringMasker.MaskDeviceId(deviceId) + "; message length = " + message.Length);
             MessageReceived?.Invoke(deviceId, message);
         }
 

@@ -139,10 +139,11 @@ namespace McfSdkLib.ResourceSharing
         /// <param name="appDataSequence"></param>
         public ErrorCode SetAppData(JsonObject appData, int appDataSequence)
         {
-            appData.Add(McfSequence, JsonNode.Parse(appDataSequence.ToString()));
+            JsonObject data = (JsonObject)appData.DeepClone();
+            data[McfSequence] = appDataSequence;
 
             ResourceAttribute<JsonObject> attribute = ApplicationProfile.GetApplicationCluster(GlobalContext.Instance.AppId).AppData;
-            return SetAttributeValue(attribute, appData);
+            return SetAttributeValue(attribute, data);
         }
 
         /// <summary>

@@ -34,7 +34,7 @@ namespace McfSdkLib.ResourceSharing.Common
                 JsonObject jsonObject = new JsonObject
                 {
                     { JsonTypeKey, JsonNode.Parse($"{(int)GetResourceType()}") },
-                    { JsonValueKey, JsonNode.Parse(value.ToString()) }
+                    { JsonValueKey, JsonSerializer.SerializeToNode(value) }
                 };
                 return jsonObject.ToJsonString();
             }
@@ -109,7 +109,7 @@ namespace McfSdkLib.ResourceSharing.Common
                 case ResourceType.JsonObject:
                     return jsonNode;
                 case ResourceType.JsonArray:
-                    return jsonNode.GetValue<Array>();
+                    return jsonNode;
                 case ResourceType.Undefined:
                     return GetValueByJsonType(jsonNode);
                 case ResourceType.Invalid:
@@ -127,9 +127,9 @@ namespace McfSdkLib.ResourceSharing.Common
                 case JsonValueKind.String:
                     return jsonNode.GetValue<string>();
                 case JsonValueKind.Object:
-                    return jsonNode.GetValue<object>();
+                    return jsonNode;
                 case JsonValueKind.Array:
-                    return jsonNode.GetValue<Array>();
+                    return jsonNode;
                 default:
                     return null;
             }
