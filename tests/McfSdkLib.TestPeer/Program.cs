@@ -123,8 +123,14 @@ internal static class Program
                 ErrorCode streamResult = w[1] == "open" ? streamServer.Open() : w[1] == "join" ? streamServer.RequestJoin(Nearby(w[2])) : streamServer.Close();
                 Print($"stream {streamResult}");
                 break;
-            case "rtp": // rtp <id> res <width> <height>|connect|play|pause|stop|decline <error>
+            case "rtp": // rtp <id> res <width> <height>|connect|play|pause|stop|decline <error>|dispose
                 IRtpStream rtp = RtpStream(Connection(w[1]));
+                if (w[2] == "dispose")
+                {
+                    rtp.Dispose();
+                    Print("rtp disposed");
+                    break;
+                }
                 string[] a = w.Length > 3 ? w[3].Split(' ') : new string[0];
                 Print("rtp " + (w[2] == "res" ? rtp.SetVideoOutputResolution(int.Parse(a[0]), int.Parse(a[1])) : w[2] == "connect" ? rtp.Connect()
                     : w[2] == "play" ? rtp.Play() : w[2] == "pause" ? rtp.Pause() : w[2] == "stop" ? rtp.Stop() : rtp.Decline(EnableOptionType.Both, int.Parse(a[0]))));

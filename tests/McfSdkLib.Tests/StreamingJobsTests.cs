@@ -121,6 +121,14 @@ namespace McfSdkLib.Tests
             Assert.Equal("rtp Success", b.Call($"rtp {aId} decline 7"));
             a.Expect($"stream-rejected {bId} Both 7", Seconds);
             Assert.Throws<TimeoutException>(() => a.Expect("stream-rejected", 1)); // once, though joined twice
+
+            // an offer that comes after the app disposed its stream reaches the stream no more (it failed on it)
+            int logged = Device.ReadLog().Length;
+            Assert.Equal("rtp disposed", b.Call($"rtp {aId} dispose"));
+            Assert.Equal("stream Success", a.Call($"stream join {bId}"));
+            Assert.Equal("send Success", a.Call($"send {bId} low offered"));
+            b.Expect($"message {aId} offered", Seconds);
+            Assert.DoesNotContain("NullReferenceException", Device.ReadLog().Substring(logged));
         }
 
         [Fact]

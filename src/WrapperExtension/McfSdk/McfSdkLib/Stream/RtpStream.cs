@@ -27,6 +27,7 @@ namespace McfSdkLib.Stream
         private int outputWidth = -1;
         private int outputHeight = -1;
         private bool waitingForSetup = false;
+        private (bool Audio, bool Video) waitingSetup;
         private RtpPacketLossStrategy packetLossStrategy;
 
         public event EventHandler<RtpStateChangedEventArgs> RtpStatusChanged;
@@ -98,9 +99,7 @@ namespace McfSdkLib.Stream
             if (newState == (int)RtpStatus.Connect && waitingForSetup)
             {
                 waitingForSetup = false;
-                bool setupAudio = enableOption == EnableOptionType.Audio || enableOption == EnableOptionType.Both;
-                bool setupVideo = enableOption == EnableOptionType.Video || enableOption == EnableOptionType.Both;
-                streamClient.Setup(setupAudio, setupVideo);
+                streamClient.Setup(waitingSetup.Audio, waitingSetup.Video);
             }
         }
 
@@ -206,6 +205,7 @@ namespace McfSdkLib.Stream
             if (error == 104011 && streamClient.GetCurrentState() == (int)RtpStatus.Wait)
             {
                 waitingForSetup = true;
+                waitingSetup = (setupAudio, setupVideo);
             }
 
         }
@@ -368,6 +368,7 @@ namespace McfSdkLib.Stream
             // Stop RtpStream
             StopAsync(errorCode).Wait();
 
+            connection.packetReceivedHandler.StreamingPacketReceived -= PacketReceivedHandler_StreamingPacketReceived;
 
             streamClient.StatusChanged -= StreamClient_StatusChanged;
             streamClient.VideoFrameReceived -= StreamClient_VideoFrameReceived;
