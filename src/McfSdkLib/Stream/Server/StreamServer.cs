@@ -57,6 +57,8 @@ namespace McfSdkLib.Stream.Server
 
             if (errorCode.Failed()) { Logger.LogError(errorCode.ToLongString()); return errorCode; }
 
+            streamServer?.Close();
+            streamServer?.Dispose();
             streamServer = new WrapperCLI.StreamServer();
             streamServer.StatusChanged += OnStatusChanged;
 
@@ -65,6 +67,9 @@ namespace McfSdkLib.Stream.Server
             if (errorCode.Failed())
             {
                 Logger.LogError("Open failed: " + errorCode.ToLongString());
+                streamServer.StatusChanged -= OnStatusChanged;
+                streamServer.Dispose();
+                streamServer = null;
                 return errorCode;
             }
 
@@ -91,6 +96,11 @@ namespace McfSdkLib.Stream.Server
                 Logger.LogError($"Couldn't find a connection with device {device.DeviceId}.");
 
                 return ErrorCode.StreamServerIllegalArgumentError;
+            }
+
+            if (this.connection != null)
+            {
+                this.connection.packetReceivedHandler.StreamingPacketReceived -= PacketReceivedHandler_StreamingPacketReceived;
             }
 
             this.connection = connection;

@@ -47,8 +47,9 @@ namespace McfSdkLib.Support.Cmd
 
         private static string ApplicationPath()
         {
+            // Launched through an apphost (or dotnet), the entry assembly is a library: the policy matches the running executable
             string path = Assembly.GetEntryAssembly()?.Location;
-            if (string.IsNullOrEmpty(path))
+            if (string.IsNullOrEmpty(path) || !path.EndsWith(".exe", System.StringComparison.OrdinalIgnoreCase))
             {
                 using Process process = Process.GetCurrentProcess();
                 path = process.MainModule?.FileName ?? string.Empty;
