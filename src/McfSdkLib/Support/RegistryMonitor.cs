@@ -88,6 +88,7 @@ namespace McfSdkLib.Support
             }
 
             RegistryKey changedKey = null;
+            RegistryKey key = null;
             Exception error = null;
             try
             {
@@ -96,7 +97,7 @@ namespace McfSdkLib.Support
                     return;
                 }
 
-                RegistryKey key = OpenKey();
+                key = OpenKey();
                 Dictionary<string, string> values = ReadValues(key);
                 bool changed = values.Count != lastValues.Count
                     || values.Any(value => !lastValues.TryGetValue(value.Key, out string last) || last != value.Value);
@@ -112,6 +113,7 @@ namespace McfSdkLib.Support
             }
             catch (Exception ex)
             {
+                key?.Close();
                 error = ex;
                 timer?.Dispose();
                 timer = null;

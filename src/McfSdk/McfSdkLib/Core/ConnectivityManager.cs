@@ -95,7 +95,12 @@ namespace McfSdkLib.Core
                 // Only take the Core process running in the current session
                 using Process current = Process.GetCurrentProcess();
                 int currentSessionId = current.SessionId;
-                return processes.FirstOrDefault(p => p.SessionId == currentSessionId);
+                Process coreProcess = processes.FirstOrDefault(p => p.SessionId == currentSessionId);
+                foreach (Process other in processes.Where(p => p != coreProcess))
+                {
+                    other.Dispose();
+                }
+                return coreProcess;
             }
             catch (Exception)
             {
@@ -106,9 +111,13 @@ namespace McfSdkLib.Core
 
         private bool HasCoreGoneDown()
         {
-            return Info?.Status == McfCoreStatus.Running
-                && core.CanCheckCoreProcess()
-                && GetCoreProcess() == null;
+            if (Info?.Status != McfCoreStatus.Running || !core.CanCheckCoreProcess())
+            {
+                return false;
+            }
+
+            using Process coreProcess = GetCoreProcess();
+            return coreProcess == null;
         }
 
         private async void PowerSettingsNotification_DisplayStateChanged(object sender, bool isDisplayOn)
@@ -155,6 +164,7 @@ namespace McfSdkLib.Core
         {
             var errorMonitor = sender as RegistryMonitor;
             TearDownBluetoothMonitor(errorMonitor);
+            errorMonitor?.Dispose();
             bluetoothStatusMonitor = CreateBluetoothMonitor();
             bluetoothStatusMonitor.Start();
         }

@@ -49,7 +49,7 @@ namespace McfSdkLib.Core
                     return Info;
                 }
                 var info = core.GetMCFInfo();
-                if (Info?.Status != info.Status)
+                if (Info?.Status != info.Status || Info?.Version != info.Version)
                 {
                     Info = info;
                 }

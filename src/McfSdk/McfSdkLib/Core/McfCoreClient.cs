@@ -111,7 +111,7 @@ namespace McfSdkLib.Core
 
         public bool IsRunning()
         {
-            return IsInitialized && link != null && !link.Closed;
+            return IsInitialized && link is { Closed: false };
         }
 
         public Task<bool> IsServiceInstalledAsync()
