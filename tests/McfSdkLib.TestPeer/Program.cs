@@ -193,6 +193,7 @@ internal static class Program
         {
             rtp.RtpStatusChanged += (sender, e) => Print($"rtp-status {e.OldStatus} {e.NewStatus} {e.Reason} {e.EnableOption} {e.ConfigureOption?.VideoCodec}");
             rtp.VideoFrameReceived += (sender, frame) => Print($"rtp-video {frame.GetByteArray().Length}");
+            rtp.AudioFrameReceived += (sender, frame) => Print("rtp-audio");
         }
         return rtp;
     }
