@@ -2,8 +2,8 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Net.Sockets;
-using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading;
 using System.Threading.Tasks;
 using McfSdkLib.Interface;
 using McfSdkLib.Models;
@@ -11,7 +11,6 @@ using McfSdkLib.Models.Enums;
 using McfSdkLib.Models.Policy;
 using McfSdkLib.Session.Connections;
 using McfSdkLib.Session.Connections.States;
-using McfSdkLib.Session.IO;
 using McfSdkLib.Session.Packet.Streaming;
 using Xunit;
 
@@ -171,12 +170,15 @@ namespace McfSdkLib.Tests
                 var offer = new MultiStreamInfoPacket { Port = 8086, EnableOption = EnableOptionType.Both,
                     VideoConfigureOptions = new[] { new VideoConfigureOption { Codec = "H264", Resolution = "720p", EncoderName = "OMX.google.h264.encoder" } } };
                 Assert.True(((Connection)connection).LowDelay.SendStreamingCommand(offer, ((Connection)connection).Context.SessionKey));
-                Assert.Equal((int)ErrorCode.Success, connection.SendMessage(MessageType.TCP, Encoding.UTF8.GetBytes("offered"), TrafficType.LowDelay).Error);
-                b.Expect($"message {aId} offered", Seconds);
-
                 Assert.Equal("rtp Success", b.Call($"rtp {aId} res 160 90"));
-                Call(b, $"rtp {aId} connect", "rtp Success", "rtp-status Wait Connect Success Both H264");
-                Call(b, $"rtp {aId} play", "rtp Success", "rtp-status Connect Play Success");
+                // the command is written by a task of its own (a message sent after it may come first): B connects once it has it
+                string answer = null;
+                for (DateTime end = DateTime.Now.AddSeconds(Seconds); answer != "rtp Success" && DateTime.Now < end; Thread.Sleep(100))
+                {
+                    answer = b.Call($"rtp {aId} connect");
+                }
+                Assert.Equal("rtp Success", answer);
+                Call(b, $"rtp {aId} play", "rtp Success", "rtp-status Connect Play Success Both H264");
                 b.Expect("rtp-video", Seconds);
                 Assert.Throws<TimeoutException>(() => b.Expect("rtp-audio", 2));
             }

@@ -8,7 +8,6 @@ using McfSdkLib.Models;
 using McfSdkLib.Models.Enums;
 using McfSdkLib.Support;
 using System.Runtime.CompilerServices;
-using System.Text;
 
 namespace McfSdkLib.SimpleMessage
 {
