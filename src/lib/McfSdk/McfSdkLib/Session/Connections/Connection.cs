@@ -423,8 +423,8 @@ namespace McfSdkLib.Session.Connections
                 return ErrorCode.SessionAuthenticationError;
             }
 
-            MaxThroughput.nonce = result.NonceB;
-            MaxThroughput.encryptionType = result.EncryptionType;
+            MaxThroughput.nonce = auth.NonceB;
+            MaxThroughput.encryptionType = auth.EncryptionType;
 
             MaxThroughput.StartProcessing();
 
