@@ -120,6 +120,7 @@ namespace McfSdkLib
                 SessionManager.CloseSession();
             }
 
+            (SessionManager as Session.SessionManager)?.UnregisterCoreEvents();
             SessionManager = null;
             DiscoveryManager = null;
             SimpleMessageManager = null;

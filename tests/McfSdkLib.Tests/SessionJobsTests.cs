@@ -5,10 +5,12 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
+using McfSdkLib.Context;
 using McfSdkLib.Interface;
 using McfSdkLib.Models;
 using McfSdkLib.Models.Enums;
@@ -229,12 +231,30 @@ namespace McfSdkLib.Tests
             Assert.Equal($"request {myId} OneOne", peer.Expect("request "));
             Assert.Empty(sdk.SessionManager.GetConnectedPeerList());
 
+            // the core has lost this device's session (as when it restarts): that request ends, the SDK opens the session and asks again
             PeerSetting("respond accept");
-            Connect(device, new ContinuityNetworkPolicy(availableWifiInterfaceList: new List<WifiNetworkInterface> { WifiNetworkInterface.P2P }));
+            GlobalContext.Instance.Core.Session.CloseSession();
+            Assert.Equal(Ok, sdk.SessionManager.Connect(device, new ContinuityNetworkPolicy(availableWifiInterfaceList: new List<WifiNetworkInterface> { WifiNetworkInterface.P2P })).Error);
+            PeerStates("Success", "Connecting", "Disconnecting", "Disconnected", "Connecting", "Connected");
+            Assert.Equal($"request {myId} OneOne", peer.Expect("request "));
+            Assert.Equal($"peer {myId} Connected Success", peer.Expect($"peer {myId} Connected"));
             Assert.Equal(new[] { peerId }, sdk.SessionManager.GetConnectedPeerList().Select(d => d.DeviceId));
             Assert.Equal(WifiNetworkInterface.P2P, sdk.SessionManager.ConnectedWifiInterface);
             Assert.Equal(NetworkTopology.OneOne, sdk.SessionManager.ConnectedTopology);
             Assert.Equal((int)ErrorCode.SessionIllegalStateError, sdk.SessionManager.Connect(device, OneOne).Error);
+        }
+
+        [Fact]
+        public void FinalizeLeavesNoSessionManagerToTheCore()
+        {
+            WeakReference manager = Manager();
+            Assert.Equal(Ok, sdk.Finalize());
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            Assert.False(manager.IsAlive);
+
+            [MethodImpl(MethodImplOptions.NoInlining)] // a frame of its own: none of this test's holds the manager
+            WeakReference Manager() => new WeakReference(((Session.SessionManager)sdk.SessionManager).ConnectionManager);
         }
 
         [Fact]

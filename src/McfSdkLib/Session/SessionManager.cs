@@ -231,6 +231,16 @@ namespace McfSdkLib.Session
             ConnectionManager.GetConnection(deviceId)?.Disconnect(disconnectReason);
         }
 
+        /// <summary>
+        /// Leaves the core's events (Finalize): the core holds its handlers, so this manager would live on with it.
+        /// </summary>
+        internal void UnregisterCoreEvents()
+        {
+            core.SessionErrorOccurred -= OnSessionErrorOccurred;
+            core.DeviceDisconnected -= OnDeviceDisconnected;
+            ConnectionManager.UnregisterCoreEvents();
+        }
+
         private void OnSessionErrorOccurred(CoreResult coreResult)
         {
             Logger.LogError($"Session error: {coreResult.ToLongString()}");

@@ -203,6 +203,9 @@ namespace McfSdkLib.Session.Connections
             {
                 LogError($"Received error status: {nameof(CoreResult.SessionNotCreated)} ({StringMasker.MaskDeviceId(deviceId)})");
 
+                // This request ends here (its connection leaves): a new one is made if the session opens
+                connection.ForceDisconnect(connectionInfoResponse.CoreResult);
+
                 // Discard operation if cannot open session
                 if (ContextGlobal.Core.Session.OpenSession())
                 {
@@ -516,7 +519,7 @@ namespace McfSdkLib.Session.Connections
             ContextGlobal.Core.Session.ResponseConnectionCompletedReceived += OnResponseConnectionCompletedReceived;
         }
 
-        private void UnregisterCoreEvents()
+        internal void UnregisterCoreEvents()
         {
             if (ContextGlobal.Core?.Session != null)
             {
