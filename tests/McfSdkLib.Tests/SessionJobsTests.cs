@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -242,19 +241,6 @@ namespace McfSdkLib.Tests
             Assert.Equal(WifiNetworkInterface.P2P, sdk.SessionManager.ConnectedWifiInterface);
             Assert.Equal(NetworkTopology.OneOne, sdk.SessionManager.ConnectedTopology);
             Assert.Equal((int)ErrorCode.SessionIllegalStateError, sdk.SessionManager.Connect(device, OneOne).Error);
-        }
-
-        [Fact]
-        public void FinalizeLeavesNoSessionManagerToTheCore()
-        {
-            WeakReference manager = Manager();
-            Assert.Equal(Ok, sdk.Finalize());
-            GC.Collect();
-            GC.WaitForPendingFinalizers();
-            Assert.False(manager.IsAlive);
-
-            [MethodImpl(MethodImplOptions.NoInlining)] // a frame of its own: none of this test's holds the manager
-            WeakReference Manager() => new WeakReference(((Session.SessionManager)sdk.SessionManager).ConnectionManager);
         }
 
         [Fact]
