@@ -49,7 +49,8 @@ namespace McfSdkLib.Session.Connections
 
                 if (!DeviceSessionKeyMap.TryAdd(Tuple.Create(newDeviceId, storedDeviceId), randomSessionKey))
                 {
-                    // Roll back
+                    // Roll back (RemovePeer removes the keys of listed peers only)
+                    ConnectedDeviceIds.Add(newDeviceId);
                     RemovePeer(newDeviceId);
 
                     Logger.LogError($"Could not add device: {StringMasker.MaskDeviceId(newDeviceId)}; session key already created, internal error.");

@@ -184,8 +184,9 @@ namespace McfSdkLib.Session.Connections
                     return;
                 }
                 Logger.LogDebug($"Connections count before sending peer list: {this.SessionContext.Connections.Count}");
-                this.lastConnectedDeviceIds = this.peerSessionKeysMap.ConnectedDeviceIds.ToList();
+                var connectedDeviceIds = this.peerSessionKeysMap.ConnectedDeviceIds.ToList();
                 await SendUpdateRequestForEachConnectionAsync(shouldAddStartConnection);
+                this.lastConnectedDeviceIds = connectedDeviceIds;
                 Logger.LogDebug($"Connections count after sending peer list: {this.SessionContext.Connections.Count}");
             }
             catch (Exception ex)

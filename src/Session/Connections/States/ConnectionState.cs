@@ -30,10 +30,11 @@ namespace McfSdkLib.Session.Connections.States
         /// <returns></returns>
         public bool GoToDisconnected(EventProcessor processor, bool idempotent = false)
         {
-            var current = currentState;
+            PeerState current;
 
             lock (this)
             {
+                current = currentState;
                 switch (currentState)
                 {
                     case PeerState.Disconnected:
@@ -106,10 +107,11 @@ namespace McfSdkLib.Session.Connections.States
         /// <returns></returns>
         public bool GoToConnected(EventProcessor processor, bool idempotent = false)
         {
-            var current = currentState;
+            PeerState current;
 
             lock (this)
             {
+                current = currentState;
                 switch (currentState)
                 {
                     case PeerState.Connected:
@@ -183,10 +185,11 @@ namespace McfSdkLib.Session.Connections.States
         /// <returns></returns>
         public bool GoToDisconnecting(EventProcessor processor, bool idempotent = false)
         {
-            var current = currentState;
+            PeerState current;
 
             lock (this)
             {
+                current = currentState;
                 switch (currentState)
                 {
                     case PeerState.Disconnecting:
@@ -261,10 +264,11 @@ namespace McfSdkLib.Session.Connections.States
         /// <returns></returns>
         public bool GoToConnecting(EventProcessor processor, bool idempotent = false)
         {
-            var current = currentState;
+            PeerState current;
 
             lock (this)
             {
+                current = currentState;
                 switch (currentState)
                 {
                     case PeerState.Connecting:

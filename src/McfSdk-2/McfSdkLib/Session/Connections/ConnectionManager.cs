@@ -122,6 +122,8 @@ namespace McfSdkLib.Session.Connections
             catch (Exception ex)
             {
                 LogException(ex);
+                ServerListener.OnError -= SessionServerListener_OnError;
+                ServerListener.Stop();
                 return ErrorCode.SessionExecutionError;
             }
             return ErrorCode.Success;
@@ -419,6 +421,7 @@ namespace McfSdkLib.Session.Connections
             if (string.IsNullOrEmpty(deviceId))
             {
                 LogInfo($"{ip} does not correspond with any device id");
+                socket.Close();
                 LogDebug("[-]");
                 return;
             }
@@ -427,6 +430,7 @@ namespace McfSdkLib.Session.Connections
             if (connection == null)
             {
                 LogInfo($"MessageManager with deviceId {StringMasker.MaskDeviceId(deviceId)} not found");
+                socket.Close();
                 LogDebug("[-]");
                 return;
             }

@@ -11,9 +11,12 @@ namespace McfSdkLib.Session.Connections
 
         public new bool TryAdd(string key, Connection value) {
             lock (OrderedConnections) {
+                if (!base.TryAdd(key, value)) {
+                    return false;
+                }
                 OrderedConnections.Add(value);
             }
-            return base.TryAdd(key, value);
+            return true;
         }
 
         public new bool TryRemove(string key, out Connection value) {

@@ -789,6 +789,7 @@ namespace McfSdkLib.Session.Connections
         {
             if (udpClient?.Client != null && !udpClient.Client.Connected)
             {
+                Context.SessionContext.QoSManager.UnmanageSocket(udpClient.Client);
                 udpClient.Dispose();
                 udpClient = null;
             }
@@ -796,8 +797,6 @@ namespace McfSdkLib.Session.Connections
             if (udpClient == null)
             {
                 Logger.LogDebug("UDP Client not valid. Setting up a new one");
-
-                Context.SessionContext.QoSManager.UnmanageSocket(udpClient?.Client);
 
                 udpClient = new UdpClient();
                 udpClient.Connect(Context.EndPoint.Address.ToString(), Context.PeerUdpPort);
