@@ -9,6 +9,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
+using McfSdkLib.Context;
 using McfSdkLib.Interface;
 using McfSdkLib.Models;
 using McfSdkLib.Models.Enums;
@@ -229,8 +230,13 @@ namespace McfSdkLib.Tests
             Assert.Equal($"request {myId} OneOne", peer.Expect("request "));
             Assert.Empty(sdk.SessionManager.GetConnectedPeerList());
 
+            // the core has lost this device's session (as when it restarts): that request ends, the SDK opens the session and asks again
             PeerSetting("respond accept");
-            Connect(device, new ContinuityNetworkPolicy(availableWifiInterfaceList: new List<WifiNetworkInterface> { WifiNetworkInterface.P2P }));
+            GlobalContext.Instance.Core.Session.CloseSession();
+            Assert.Equal(Ok, sdk.SessionManager.Connect(device, new ContinuityNetworkPolicy(availableWifiInterfaceList: new List<WifiNetworkInterface> { WifiNetworkInterface.P2P })).Error);
+            PeerStates("Success", "Connecting", "Disconnecting", "Disconnected", "Connecting", "Connected");
+            Assert.Equal($"request {myId} OneOne", peer.Expect("request "));
+            Assert.Equal($"peer {myId} Connected Success", peer.Expect($"peer {myId} Connected"));
             Assert.Equal(new[] { peerId }, sdk.SessionManager.GetConnectedPeerList().Select(d => d.DeviceId));
             Assert.Equal(WifiNetworkInterface.P2P, sdk.SessionManager.ConnectedWifiInterface);
             Assert.Equal(NetworkTopology.OneOne, sdk.SessionManager.ConnectedTopology);

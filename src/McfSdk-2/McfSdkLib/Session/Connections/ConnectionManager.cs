@@ -122,6 +122,8 @@ namespace McfSdkLib.Session.Connections
             catch (Exception ex)
             {
                 LogException(ex);
+                ServerListener.OnError -= SessionServerListener_OnError;
+                ServerListener.Stop();
                 return ErrorCode.SessionExecutionError;
             }
             return ErrorCode.Success;
@@ -202,6 +204,9 @@ namespace McfSdkLib.Session.Connections
             if (connectionInfoResponse.CoreResult == CoreResult.SessionNotCreated)
             {
                 LogError($"Received error status: {nameof(CoreResult.SessionNotCreated)} ({StringMasker.MaskDeviceId(deviceId)})");
+
+                // This request ends here (its connection leaves): a new one is made if the session opens
+                connection.ForceDisconnect(connectionInfoResponse.CoreResult);
 
                 // Discard operation if cannot open session
                 if (ContextGlobal.Core.Session.OpenSession())
@@ -416,6 +421,7 @@ namespace McfSdkLib.Session.Connections
             if (string.IsNullOrEmpty(deviceId))
             {
                 LogInfo($"{ip} does not correspond with any device id");
+                socket.Close();
                 LogDebug("[-]");
                 return;
             }
@@ -424,6 +430,7 @@ namespace McfSdkLib.Session.Connections
             if (connection == null)
             {
                 LogInfo($"MessageManager with deviceId {StringMasker.MaskDeviceId(deviceId)} not found");
+                socket.Close();
                 LogDebug("[-]");
                 return;
             }
@@ -516,7 +523,7 @@ namespace McfSdkLib.Session.Connections
             ContextGlobal.Core.Session.ResponseConnectionCompletedReceived += OnResponseConnectionCompletedReceived;
         }
 
-        private void UnregisterCoreEvents()
+        internal void UnregisterCoreEvents()
         {
             if (ContextGlobal.Core?.Session != null)
             {
