@@ -41,7 +41,7 @@ namespace McfSdkLib.Session.Connections
         internal void CancelAllMessages()
         {
             Logger.LogInfo($"Cancelling {MessagesInfo.Count} messages.");
-            foreach (var message in MessagesInfo)
+            foreach (var message in new List<KeyValuePair<int, IOCancelInfo>>(MessagesInfo)) // a cancel's callback removes its message
             {
                 var ioInfo = message.Value;
                 if (!ioInfo.IsCompleted)

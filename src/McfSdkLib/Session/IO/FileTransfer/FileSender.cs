@@ -231,7 +231,7 @@ namespace McfSdkLib.Session.IO.FileTransfer
             );
             dataSenderRunnerEnded.TryRemove(id, out var b);
 
-            return error.Succeeded() ? tasks[1].Result : error;
+            return error;
         }
         private Task<ErrorCode> StartReaderAndEncryptionRunner(
             RingBuffer<ContinuityPacket> packetRingBuffer,

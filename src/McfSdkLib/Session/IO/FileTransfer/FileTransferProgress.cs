@@ -51,7 +51,7 @@ namespace McfSdkLib.Session.IO.FileTransfer
             );
 
             bool success = System.Array.TrueForAll(ret, x => x == ErrorCode.Success);
-            return (success) ? ErrorCode.Success : ret[0];
+            return (success) ? ErrorCode.Success : System.Array.Find(ret, x => x != ErrorCode.Success);
         }
 
         internal void OnProgressNotifierTimerElapsed(object sender, ElapsedEventArgs eventArgs)
