@@ -169,8 +169,8 @@ namespace McfSdkLib.Tests
             int id = messages.SendFile(new byte[] { 1 }, new MemoryStream(), e => sent.TrySetResult(e), lowDelay).MessageId;
 
             Assert.Same(sent.Task, await Task.WhenAny(sent.Task, Task.Delay(5000)));
-            Assert.Equal(id, sent.Task.Result.Id);
-            Assert.NotEqual(ErrorCode.Success, sent.Task.Result.Error);
+            Assert.Equal(id, (await sent.Task).Id);
+            Assert.NotEqual(ErrorCode.Success, (await sent.Task).Error);
             Assert.Empty(messages.MessageCancellationTokens);
             connected.Close();
         }
