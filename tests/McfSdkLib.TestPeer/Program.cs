@@ -207,14 +207,11 @@ internal static class Program
         {
             Print($"file-request {connection.Device.DeviceId} {Encoding.UTF8.GetString(e.FileInfo)}");
             bool accept = files != "deny";
-            System.IO.Stream output = accept ? File.Create(Path.Combine(fileFolder, Encoding.UTF8.GetString(e.FileInfo))) : null;
-            // "retry": confirms with no stream first, then answers again with one
-            ErrorCode first = files == "retry" ? (ErrorCode)e.ResponseFileTransferRequest(true, null) : ErrorCode.Success;
-            e.ResponseFileTransferRequest(accept, output);
-            if (files == "retry")
+            if (files == "retry") // confirms with no stream first, then answers again with one
             {
-                Print($"file-answer {first}");
+                Print($"file-answer {(ErrorCode)e.ResponseFileTransferRequest(true, null)}");
             }
+            e.ResponseFileTransferRequest(accept, accept ? File.Create(Path.Combine(fileFolder, Encoding.UTF8.GetString(e.FileInfo))) : null);
         };
     }
 }

@@ -17,14 +17,15 @@ using McfSdkLib.Models.Policy;
 using McfSdkLib.Session.Connections;
 using McfSdkLib.Session.Connections.States;
 using McfSdkLib.Session.IO;
+using McfSdkLib.Session.Packet.Streaming;
 using McfSdkLib.Session.States;
 using Xunit;
 
 namespace McfSdkLib.Tests
 {
     /// <summary>
-    /// Jobs 11-17: this test process is one device (McfSdk as an app uses it), a TestPeer process the other,
-    /// both through a stand-in core started for each test.
+    /// Jobs 11-17, and job 20 with this device standing in for a stream server of another kind: this test process
+    /// is one device (McfSdk as an app uses it), a TestPeer process the other, both through a stand-in core started for each test.
     /// </summary>
     public sealed class SessionJobsTests : IDisposable
     {
@@ -403,6 +404,31 @@ namespace McfSdkLib.Tests
             Assert.Equal("finalize Success", peer.Call("finalize"));
             Assert.Equal((int)ErrorCode.McfCoreError, sdk.SessionManager.AcquirePreConnection(peerId));
             Assert.Equal("session-error RemoteBluetoothDeviceNotFound", Next("session-error "));
+        }
+
+        /// <summary>
+        /// Job 20: a server of another kind (this device stands in for it) offers several configurations, and
+        /// enables both tracks with video ones only: the peer sets up and plays the video track alone.
+        /// </summary>
+        [Fact]
+        public void Job20_ClientSetsUpTheTracksOfAMultiStreamOfferThatItSupports()
+        {
+            Connect(FindPeer());
+            Assert.Equal(ErrorCode.Success, sdk.StreamServer.Open());
+            var offer = new MultiStreamInfoPacket { Port = 8086, EnableOption = EnableOptionType.Both,
+                VideoConfigureOptions = new[] { new VideoConfigureOption { Codec = "H264", Resolution = "720p", EncoderName = "OMX.google.h264.encoder" } } };
+            Assert.True(((Connection)connection).LowDelay.SendStreamingCommand(offer, ((Connection)connection).Context.SessionKey));
+            Assert.Equal("rtp Success", peer.Call($"rtp {myId} res 160 90"));
+            // the command is written by a task of its own (a message sent after it may come first): the peer connects once it has it
+            string answer = null;
+            for (DateTime end = DateTime.Now.AddSeconds(10); answer != "rtp Success" && DateTime.Now < end; Thread.Sleep(100))
+            {
+                answer = peer.Call($"rtp {myId} connect");
+            }
+            Assert.Equal("rtp Success", answer);
+            StreamingJobsTests.Call(peer, $"rtp {myId} play", "rtp Success", "rtp-status Connect Play Success Both H264");
+            peer.Expect("rtp-video", 10);
+            Assert.Throws<TimeoutException>(() => peer.Expect("rtp-audio", 2));
         }
 
         [Theory]

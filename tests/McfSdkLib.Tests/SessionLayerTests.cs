@@ -169,8 +169,9 @@ namespace McfSdkLib.Tests
             int id = messages.SendFile(new byte[] { 1 }, new MemoryStream(), e => sent.TrySetResult(e), lowDelay).MessageId;
 
             Assert.Same(sent.Task, await Task.WhenAny(sent.Task, Task.Delay(5000)));
-            Assert.Equal(id, (await sent.Task).Id);
-            Assert.NotEqual(ErrorCode.Success, (await sent.Task).Error);
+            MessageSentEventArgs result = await sent.Task;
+            Assert.Equal(id, result.Id);
+            Assert.NotEqual(ErrorCode.Success, result.Error);
             Assert.Empty(messages.MessageCancellationTokens);
             connected.Close();
         }

@@ -1,17 +1,7 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Net.Sockets;
 using System.Text.RegularExpressions;
-using System.Threading;
-using System.Threading.Tasks;
-using McfSdkLib.Interface;
-using McfSdkLib.Models;
-using McfSdkLib.Models.Enums;
-using McfSdkLib.Models.Policy;
-using McfSdkLib.Session.Connections;
-using McfSdkLib.Session.Connections.States;
-using McfSdkLib.Session.Packet.Streaming;
 using Xunit;
 
 namespace McfSdkLib.Tests
@@ -25,7 +15,7 @@ namespace McfSdkLib.Tests
         private const int Seconds = 10;
 
         // Sends a command and waits for its answer and for the events it causes (patterns of line starts), in whatever order they come.
-        private static void Call(Device device, string command, string answer, params string[] events)
+        internal static void Call(Device device, string command, string answer, params string[] events)
         {
             device.Send(command);
             var wanted = new List<string>(events) { answer };
@@ -139,53 +129,6 @@ namespace McfSdkLib.Tests
             Assert.Equal("send Success", a.Call($"send {bId} low offered"));
             b.Expect($"message {aId} offered", Seconds);
             Assert.DoesNotContain("NullReferenceException", Device.ReadLog().Substring(logged));
-        }
-
-        /// <summary>
-        /// A server of another kind (this test process stands in for it) offers several configurations, and
-        /// enables both tracks with video ones only: B sets up and plays the video track alone.
-        /// </summary>
-        [Fact]
-        public async Task Job20_ClientSetsUpTheTracksOfAMultiStreamOfferThatItSupports()
-        {
-            using var core = Device.StartCore();
-            using var b = Device.StartPeer();
-            var sdk = new McfSdk();
-            try
-            {
-                Assert.Equal((int)ErrorCode.Success, await sdk.Initialize(AppId.Test, false, new ApplicationInfo("StreamingJobsTests", "1.0.0", null)));
-                string aId = sdk.GetMyDevice().DeviceId, bId = b.Id;
-                var connected = new BlockingCollection<IConnection>();
-                sdk.SessionManager.PeerStatusChanged += (sender, e) => { if (e.NewStatus == PeerState.Connected) connected.Add(e.Connection); };
-                Assert.Equal("session Success", b.Call("session"));
-                Assert.Equal("advertise Success", b.Call("advertise"));
-                Assert.Equal((int)ErrorCode.Success, sdk.SessionManager.OpenSession());
-                Assert.Equal((int)ErrorCode.Success, sdk.DiscoveryManager.StartDiscovery());
-                Models.Device device = Assert.Single(sdk.DiscoveryManager.GetMyNearbyDevices(), d => d.DeviceId == bId);
-                Assert.Equal((int)ErrorCode.Success, sdk.SessionManager.Connect(device, new ContinuityNetworkPolicy()).Error);
-                Assert.True(connected.TryTake(out IConnection connection, Seconds * 1000));
-                b.Expect($"peer {aId} Connected", Seconds);
-
-                Assert.Equal(ErrorCode.Success, sdk.StreamServer.Open());
-                var offer = new MultiStreamInfoPacket { Port = 8086, EnableOption = EnableOptionType.Both,
-                    VideoConfigureOptions = new[] { new VideoConfigureOption { Codec = "H264", Resolution = "720p", EncoderName = "OMX.google.h264.encoder" } } };
-                Assert.True(((Connection)connection).LowDelay.SendStreamingCommand(offer, ((Connection)connection).Context.SessionKey));
-                Assert.Equal("rtp Success", b.Call($"rtp {aId} res 160 90"));
-                // the command is written by a task of its own (a message sent after it may come first): B connects once it has it
-                string answer = null;
-                for (DateTime end = DateTime.Now.AddSeconds(Seconds); answer != "rtp Success" && DateTime.Now < end; Thread.Sleep(100))
-                {
-                    answer = b.Call($"rtp {aId} connect");
-                }
-                Assert.Equal("rtp Success", answer);
-                Call(b, $"rtp {aId} play", "rtp Success", "rtp-status Connect Play Success Both H264");
-                b.Expect("rtp-video", Seconds);
-                Assert.Throws<TimeoutException>(() => b.Expect("rtp-audio", 2));
-            }
-            finally
-            {
-                sdk.Finalize();
-            }
         }
 
         [Fact]

@@ -98,14 +98,13 @@ namespace McfSdkLib.Stream.Server
                 return ErrorCode.StreamServerIllegalArgumentError;
             }
 
-            if (this.connection != null)
+            if (this.connection != null) // the connection joined before, or this one when joined again: its packets are heard once
             {
                 this.connection.packetReceivedHandler.StreamingPacketReceived -= PacketReceivedHandler_StreamingPacketReceived;
             }
 
             this.connection = connection;
 
-            connection.packetReceivedHandler.StreamingPacketReceived -= PacketReceivedHandler_StreamingPacketReceived; // once per connection when joined again
             connection.packetReceivedHandler.StreamingPacketReceived += PacketReceivedHandler_StreamingPacketReceived;
 
             this.SendStreamInfoCommand();
