@@ -64,8 +64,8 @@ namespace McfSdkLib.Session.Connections
         internal List<Socket> AcceptSockets { get; } = new List<Socket>();
         internal ConnectionState State { get; } = new ConnectionState(PeerState.Disconnected);
         internal NetworkTopology SelectedNetworkTopology { get; private set; } = NetworkTopology.NotSelected;
-        internal Sockets.LowDelayConnectionSocket LowDelay { get; }
-        internal Sockets.MaxThroughputConnectionSocket MaxThroughput { get; }
+        internal LowDelayConnectionSocket LowDelay { get; }
+        internal MaxThroughputConnectionSocket MaxThroughput { get; }
         internal Socket AcceptingSocket { get; set; }
         internal ConnectionContext Context { get; private set; }
         internal MessageManager MessageManager { get; private set; }
@@ -936,7 +936,7 @@ namespace McfSdkLib.Session.Connections
 
         internal Message SendMessageLowDelay(byte[] message, Action<MessageSentEventArgs> messageSentCallback, EncryptOption encryptOption = EncryptOption.EncryptEnabled)
         {
-            Sockets.ConnectionSocket connection = GetLowDelay();
+            ConnectionSocket connection = GetLowDelay();
 
             if (connection == null)
             {
@@ -955,7 +955,7 @@ namespace McfSdkLib.Session.Connections
 
         internal Message SendMessageMaxThroughput(byte[] message, Action<MessageSentEventArgs> messageSentCallback, EncryptOption encryptOption = EncryptOption.EncryptEnabled)
         {
-            Sockets.ConnectionSocket connection = GetMaxThroughput();
+            ConnectionSocket connection = GetMaxThroughput();
 
             if (connection == null)
             {
@@ -1134,7 +1134,7 @@ namespace McfSdkLib.Session.Connections
 
         #region Wrappers
 
-        public Models.Message SendMessage(MessageType messageType, byte[] message, TrafficType tcpTrafficType, EncryptOption encryptOption = EncryptOption.EncryptEnabled)
+        public Message SendMessage(MessageType messageType, byte[] message, TrafficType tcpTrafficType, EncryptOption encryptOption = EncryptOption.EncryptEnabled)
         {
             ErrorCode checkResult = CheckCoreConnectivityPreConditions(parameters: new object[] { Device.DeviceId, messageType, message });
             if (checkResult.Failed())

@@ -29,7 +29,7 @@ namespace McfSdkLib.Session.Connections.Sockets
     {
         internal delegate void DataReceivedEventHandler(ConnectionSocket connectionSocket, ContinuityPacket continuityPacket);
 
-        internal ConnectionSocket.DataReceivedEventHandler DataReceived;
+        internal DataReceivedEventHandler DataReceived;
 
         private object lockObj = new object();
 
@@ -103,7 +103,7 @@ namespace McfSdkLib.Session.Connections.Sockets
             return success;
         }
 
-        internal Models.Message SendMessage(byte[] message, Action<MessageSentEventArgs> messageSentCallback, byte[] sessionKey, int messageId, EncryptOption encryptOption)
+        internal Message SendMessage(byte[] message, Action<MessageSentEventArgs> messageSentCallback, byte[] sessionKey, int messageId, EncryptOption encryptOption)
         {
             ErrorCode errorCode = TryGetNetworkStream(out NetworkStream stream);
             if (errorCode.Failed())
@@ -148,7 +148,7 @@ namespace McfSdkLib.Session.Connections.Sockets
                 }
             });
 
-            return (Models.Message)messageId;
+            return (Message)messageId;
         }
 
         internal bool SendUpdatePeerListCommand(UpdateRequestPacket updateRequestPacket, byte[] sessionKey, int updatePeerListSequence)
