@@ -7,9 +7,9 @@ namespace McfSdkLib.Session.Connections
             internal MessageManager MessageManager { get; set; }
             internal bool IsCompleted { get; private set; }
 
-            internal IOCancelInfo(MessageManager connection)
+            internal IOCancelInfo(MessageManager messageManager)
             {
-                MessageManager = connection;
+                MessageManager = messageManager;
                 IsCompleted = false;
             }
 

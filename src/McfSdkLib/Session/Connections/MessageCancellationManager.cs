@@ -9,9 +9,9 @@ namespace McfSdkLib.Session.Connections
     {
         private readonly SortedDictionary<int, IOCancelInfo> MessagesInfo = new SortedDictionary<int, IOCancelInfo>();
 
-        internal void AddProcessingMessage(int id, MessageManager connection)
+        internal void AddProcessingMessage(int id, MessageManager messageManager)
         {
-            MessagesInfo[id] = new IOCancelInfo(connection);
+            MessagesInfo[id] = new IOCancelInfo(messageManager);
         }
 
         internal void FinishedProcessingMessage(int id)

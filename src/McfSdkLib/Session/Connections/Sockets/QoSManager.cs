@@ -168,11 +168,11 @@ namespace McfSdkLib.Session.Connections.Sockets
             return true;
         }
 
-        public bool UnmanageAll(Connection connectionManager)
+        public bool UnmanageAll(Connection connection)
         {
-            UnmanageSocket(connectionManager?.LowDelay?.Socket?.Client);
-            UnmanageSocket(connectionManager?.udpClient?.Client);
-            UnmanageSocket(connectionManager?.MaxThroughput?.Socket?.Client);
+            UnmanageSocket(connection?.LowDelay?.Socket?.Client);
+            UnmanageSocket(connection?.udpClient?.Client);
+            UnmanageSocket(connection?.MaxThroughput?.Socket?.Client);
             return true;
         }
 
