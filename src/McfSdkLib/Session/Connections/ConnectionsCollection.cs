@@ -20,11 +20,11 @@ namespace McfSdkLib.Session.Connections
         }
 
         public new bool TryRemove(string key, out Connection value) {
-            var iRes = base.TryRemove(key, out value);
+            var removed = base.TryRemove(key, out value);
             lock (OrderedConnections) {
                 OrderedConnections.Remove(value);
             }
-            return iRes;
+            return removed;
         }
 
         internal WifiNetworkInterface ConnectedWifiInterface => GetConnectedOrDefault()?.SelectedWifiInterface ??
