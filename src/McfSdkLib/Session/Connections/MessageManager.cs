@@ -87,7 +87,7 @@ namespace McfSdkLib.Session.Connections
                 EncryptionType encryptionType = EncryptionType.CTRDiffIV;
 
                 Logger.LogInfo($"FileId: {fileId} Send file authentication.");
-                var deviceInfo = new AuthenticationData(23, Context.UDPServerPort, 1101, (int)encryptionType, (int)Context.ConnectedTopology);
+                var deviceInfo = new AuthenticationData(23, Context.UDPServerPort, (int)TrafficType.MaxThroughput, (int)encryptionType, (int)Context.ConnectedTopology);
                 var authResult = await AuthenticationHelper.AuthenticateConnectSocketAsync(
                     tcpClient, ConnectionContext.SessionKey, nonceB, deviceInfo);
 
@@ -175,7 +175,7 @@ namespace McfSdkLib.Session.Connections
             var contPacket = new ContinuityPacket
             {
                 Id = messageId,
-                Type = 11,
+                Type = (int)PacketType.Message,
                 Payload = ByteString.CopyFrom(encryptedMsg)
             };
 
