@@ -62,14 +62,13 @@ namespace McfSdkLib.Session.Connections
 
         private List<Connection> GetConnectionsToDisconnect(List<Device> guestPeers)
         {
-            var authenticatedGuestConnections = this.SessionContext.Connections.Values.Where(c =>
+            return this.SessionContext.Connections.Values.Where(c =>
             {
                 bool isNotHost = c.Device.DeviceId != this.SessionContext.HostDeviceId;
                 bool isConnecting = c.IsConnecting() || c.IsConnected();
                 bool notFound = !guestPeers.Contains(c.Device);
                 return isConnecting && isNotHost && notFound;
             }).ToList();
-            return authenticatedGuestConnections;
         }
 
         private List<Device> GetGuestPeers(PeerInformation[] peerInformations)
