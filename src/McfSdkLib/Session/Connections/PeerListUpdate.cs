@@ -65,9 +65,9 @@ namespace McfSdkLib.Session.Connections
             return this.SessionContext.Connections.Values.Where(c =>
             {
                 bool isNotHost = c.Device.DeviceId != this.SessionContext.HostDeviceId;
-                bool isConnecting = c.IsConnecting() || c.IsConnected();
+                bool isConnectingOrConnected = c.IsConnecting() || c.IsConnected();
                 bool notFound = !guestPeers.Contains(c.Device);
-                return isConnecting && isNotHost && notFound;
+                return isConnectingOrConnected && isNotHost && notFound;
             }).ToList();
         }
 
