@@ -79,7 +79,7 @@ namespace McfSdkLib.Session.IO.FileTransfer
                 ActiveClients.Add(tcpClient);
 
                 // Set the timeout.
-                tcpClient.ReceiveTimeout = tcpClient.SendTimeout = 120000;
+                tcpClient.ReceiveTimeout = tcpClient.SendTimeout = FileTransferConfiguration.TIMEOUT;
                 using (NetworkStream networkStream = tcpClient.GetStream())
                 {
                     cancellationToken.ThrowIfCancellationRequested();
@@ -184,7 +184,7 @@ namespace McfSdkLib.Session.IO.FileTransfer
 
         private void SendFileTransferResponse(int id, bool accept, byte[] sessionKey, byte[] nonce, EncryptionType encryptionType, NetworkStream networkStream)
         {
-            byte[] responseArray = BitConverter.GetBytes(accept ? 0 : 1);
+            byte[] responseArray = BitConverter.GetBytes(accept ? FileTransferConfiguration.CONFIRM_ACCEPT : FileTransferConfiguration.CONFIRM_DENY);
             Logger.LogInfo($"File transfer response: Accept? {accept}, ID {id}");
 
             byte[] encryptedResponseData = McfSdkLib.Session.Encryptions.Cryptography.SessionKeyEncrypt(responseArray, sessionKey, nonce, encryptionType);
@@ -207,7 +207,7 @@ namespace McfSdkLib.Session.IO.FileTransfer
                 return ErrorCode.SessionIllegalArgumentError;
             }
 
-            RingBuffer<ContinuityPacket> packetRingBuffer = new RingBuffer<ContinuityPacket>(100);
+            RingBuffer<ContinuityPacket> packetRingBuffer = new RingBuffer<ContinuityPacket>(FileTransferConfiguration.PACKET_RINGBUFFER_SIZE);
             this.fileTransferProgressManager.SetupNewTransfer(id);
             this.decryptionAndWriterRunnerEnded.TryAdd(id, false);
 
@@ -236,7 +236,7 @@ namespace McfSdkLib.Session.IO.FileTransfer
                 {
                     byte[] data = null;
 
-                    ref ContinuityPacket packet = ref packetRingBuffer.AcquireReadBuffer(1000);
+                    ref ContinuityPacket packet = ref packetRingBuffer.AcquireReadBuffer(FileTransferConfiguration.RINGBUFFER_TIMEOUT);
                     if (packet == null)
                     {
                         Logger.LogInfo($"Ring Buffer timeout");
@@ -312,7 +312,7 @@ namespace McfSdkLib.Session.IO.FileTransfer
                     {
                         break;
                     }
-                    ref ContinuityPacket packet = ref packetRingBuffer.AcquireWriteBuffer(1000);
+                    ref ContinuityPacket packet = ref packetRingBuffer.AcquireWriteBuffer(FileTransferConfiguration.RINGBUFFER_TIMEOUT);
                     if (packet != null)
                     {
                         try
@@ -371,7 +371,7 @@ namespace McfSdkLib.Session.IO.FileTransfer
                 if (!flag)
                 {
                     //send EOS if writer is still waiting
-                    ref ContinuityPacket packet = ref packetRingBuffer.AcquireWriteBuffer(1000);
+                    ref ContinuityPacket packet = ref packetRingBuffer.AcquireWriteBuffer(FileTransferConfiguration.RINGBUFFER_TIMEOUT);
                     if (packet != null)
                     {
                         packet.Payload = FileTransferConfiguration.PACKET_EOS;
