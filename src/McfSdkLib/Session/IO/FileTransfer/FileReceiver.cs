@@ -191,7 +191,7 @@ namespace McfSdkLib.Session.IO.FileTransfer
             ContinuityPacket responsePacket = new ContinuityPacket()
             {
                 Id = id,
-                Type = 22,
+                Type = ContinuityPacketType.PacketTypeFileConfirm,
                 Payload = ByteString.CopyFrom(encryptedResponseData)
             };
             responsePacket.WriteDelimitedTo(networkStream);
