@@ -187,7 +187,7 @@ namespace McfSdkLib.Session.IO.FileTransfer
             byte[] responseArray = BitConverter.GetBytes(accept ? FileTransferConfiguration.CONFIRM_ACCEPT : FileTransferConfiguration.CONFIRM_DENY);
             Logger.LogInfo($"File transfer response: Accept? {accept}, ID {id}");
 
-            byte[] encryptedResponseData = McfSdkLib.Session.Encryptions.Cryptography.SessionKeyEncrypt(responseArray, sessionKey, nonce, encryptionType);
+            byte[] encryptedResponseData = Cryptography.SessionKeyEncrypt(responseArray, sessionKey, nonce, encryptionType);
             ContinuityPacket responsePacket = new ContinuityPacket()
             {
                 Id = id,
@@ -201,7 +201,7 @@ namespace McfSdkLib.Session.IO.FileTransfer
         {
             Logger.LogWarn($"Receiving file | ID: {id} | FileSize: {fileSize}");
 
-            if (!McfSdkLib.Session.Encryptions.Cryptography.IsValid(sessionKey, encryptionType))
+            if (!Cryptography.IsValid(sessionKey, encryptionType))
             {
                 Logger.LogError($"Invalid cryptography parameters");
                 return ErrorCode.SessionIllegalArgumentError;
@@ -225,7 +225,7 @@ namespace McfSdkLib.Session.IO.FileTransfer
         {
             int chunkSize = 0;
             long position = 0;
-            ICryptography cryptography = McfSdkLib.Session.Encryptions.Cryptography.CreateCryptography(encryptionType, nonce);
+            ICryptography cryptography = Cryptography.CreateCryptography(encryptionType, nonce);
 
             return Task.Factory.StartNew(() =>
             {
