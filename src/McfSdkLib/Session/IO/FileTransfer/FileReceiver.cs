@@ -366,9 +366,9 @@ namespace McfSdkLib.Session.IO.FileTransfer
                         }
                     }
                 }
-                bool flag;
-                this.decryptionAndWriterRunnerEnded.TryGetValue(id, out flag);
-                if (!flag)
+                bool writerEnded;
+                this.decryptionAndWriterRunnerEnded.TryGetValue(id, out writerEnded);
+                if (!writerEnded)
                 {
                     //send EOS if writer is still waiting
                     ref ContinuityPacket packet = ref packetRingBuffer.AcquireWriteBuffer(FileTransferConfiguration.RINGBUFFER_TIMEOUT);
