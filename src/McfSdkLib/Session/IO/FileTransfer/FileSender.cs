@@ -247,7 +247,7 @@ namespace McfSdkLib.Session.IO.FileTransfer
                 int bytesRead = 0;
 
                 ICryptography encryption = Cryptography.CreateCryptography(encryptionType, nonce);
-                bool ringBufferTimeout = false;
+                bool senderEnded = false;
                 ErrorCode error = ErrorCode.Success;
 
                 for (long totalBytesRead = 0; totalBytesRead < maxByteCount;)
@@ -295,8 +295,8 @@ namespace McfSdkLib.Session.IO.FileTransfer
                     totalBytesRead += bytesRead;
                 }
 
-                dataSenderRunnerEnded.TryGetValue(id, out ringBufferTimeout);
-                if (!ringBufferTimeout)
+                dataSenderRunnerEnded.TryGetValue(id, out senderEnded);
+                if (!senderEnded)
                 {
                     ref ContinuityPacket newPacket =
                         ref packetRingBuffer.AcquireWriteBuffer(FileTransferConfiguration.RINGBUFFER_TIMEOUT);
