@@ -229,7 +229,7 @@ namespace McfSdkLib.Session.IO.FileTransfer
             ErrorCode error = await fileTransferProgressManager.RunTransfer(
                 id, tasks, fileStream.Length, cancellationToken
             );
-            dataSenderRunnerEnded.TryRemove(id, out var b);
+            dataSenderRunnerEnded.TryRemove(id, out _);
 
             return error;
         }
