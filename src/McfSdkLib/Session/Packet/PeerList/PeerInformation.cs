@@ -66,7 +66,7 @@ namespace McfSdkLib.Session.Packet.PeerList
                 DisplayName = DeviceName,
                 ModelName = ModelName,
                 ModelCode = ModelCode,
-                Error = 100000
+                Error = (int)ErrorCode.Success
             };
         }
     }
