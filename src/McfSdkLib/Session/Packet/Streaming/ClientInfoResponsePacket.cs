@@ -38,7 +38,7 @@ internal class ClientInfoResponsePacket : StreamingPacket
         JsonObject json = new()
         {
             [TypeKey] = (int)Type,
-            ["FEATURES"] = Features.ToJson(),
+            [SupportedFeatures.Key] = Features.ToJson(),
             // STREAM_MODE (number) „StreamingModeSupport“
             [StreamModeKey] = (int)StreamMode,
         };
