@@ -22,7 +22,7 @@ namespace McfSdkLib.Session.Packet.PeerList
             return responsePacket;
         }
 
-        internal byte[] ToBytes(byte[] sessionKey, byte[] nonce, EncryptionType encryptionTypeVariable)
+        internal byte[] ToBytes(byte[] sessionKey, byte[] nonce, EncryptionType encryptionType)
         {
             var root = new JsonObject
             {
@@ -33,7 +33,7 @@ namespace McfSdkLib.Session.Packet.PeerList
                 root,
                 sessionKey,
                 nonce,
-                encryptionTypeVariable);
+                encryptionType);
         }
     }
 }
