@@ -24,8 +24,6 @@ namespace McfSdkLib.Session.IO
 
         public int ResponseFileTransferRequest(bool confirm, System.IO.Stream outputStream)
         {
-            var returnValue = ErrorCode.Success;
-
             if (confirm && outputStream == null)
             {
                 return (int)ErrorCode.SessionIllegalArgumentError;
@@ -35,7 +33,7 @@ namespace McfSdkLib.Session.IO
 
             ResponseCallback(confirm, this);
 
-            return (int)returnValue;
+            return (int)ErrorCode.Success;
         }
     }
 }
