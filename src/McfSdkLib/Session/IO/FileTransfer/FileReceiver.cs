@@ -79,7 +79,7 @@ namespace McfSdkLib.Session.IO.FileTransfer
                 ActiveClients.Add(tcpClient);
 
                 // Set the timeout.
-                tcpClient.ReceiveTimeout = tcpClient.SendTimeout = 120000;
+                tcpClient.ReceiveTimeout = tcpClient.SendTimeout = FileTransferConfiguration.TIMEOUT;
                 using (NetworkStream networkStream = tcpClient.GetStream())
                 {
                     cancellationToken.ThrowIfCancellationRequested();
@@ -184,14 +184,14 @@ namespace McfSdkLib.Session.IO.FileTransfer
 
         private void SendFileTransferResponse(int id, bool accept, byte[] sessionKey, byte[] nonce, EncryptionType encryptionType, NetworkStream networkStream)
         {
-            byte[] responseArray = BitConverter.GetBytes(accept ? 0 : 1);
+            byte[] responseArray = BitConverter.GetBytes(accept ? FileTransferConfiguration.CONFIRM_ACCEPT : FileTransferConfiguration.CONFIRM_DENY);
             Logger.LogInfo($"File transfer response: Accept? {accept}, ID {id}");
 
-            byte[] encryptedResponseData = McfSdkLib.Session.Encryptions.Cryptography.SessionKeyEncrypt(responseArray, sessionKey, nonce, encryptionType);
+            byte[] encryptedResponseData = Cryptography.SessionKeyEncrypt(responseArray, sessionKey, nonce, encryptionType);
             ContinuityPacket responsePacket = new ContinuityPacket()
             {
                 Id = id,
-                Type = 22,
+                Type = ContinuityPacketType.PacketTypeFileConfirm,
                 Payload = ByteString.CopyFrom(encryptedResponseData)
             };
             responsePacket.WriteDelimitedTo(networkStream);
@@ -201,13 +201,13 @@ namespace McfSdkLib.Session.IO.FileTransfer
         {
             Logger.LogWarn($"Receiving file | ID: {id} | FileSize: {fileSize}");
 
-            if (!McfSdkLib.Session.Encryptions.Cryptography.IsValid(sessionKey, encryptionType))
+            if (!Cryptography.IsValid(sessionKey, encryptionType))
             {
                 Logger.LogError($"Invalid cryptography parameters");
                 return ErrorCode.SessionIllegalArgumentError;
             }
 
-            RingBuffer<ContinuityPacket> packetRingBuffer = new RingBuffer<ContinuityPacket>(100);
+            RingBuffer<ContinuityPacket> packetRingBuffer = new RingBuffer<ContinuityPacket>(FileTransferConfiguration.PACKET_RINGBUFFER_SIZE);
             this.fileTransferProgressManager.SetupNewTransfer(id);
             this.decryptionAndWriterRunnerEnded.TryAdd(id, false);
 
@@ -225,7 +225,7 @@ namespace McfSdkLib.Session.IO.FileTransfer
         {
             int chunkSize = 0;
             long position = 0;
-            ICryptography cryptography = McfSdkLib.Session.Encryptions.Cryptography.CreateCryptography(encryptionType, nonce);
+            ICryptography cryptography = Cryptography.CreateCryptography(encryptionType, nonce);
 
             return Task.Factory.StartNew(() =>
             {
@@ -236,7 +236,7 @@ namespace McfSdkLib.Session.IO.FileTransfer
                 {
                     byte[] data = null;
 
-                    ref ContinuityPacket packet = ref packetRingBuffer.AcquireReadBuffer(1000);
+                    ref ContinuityPacket packet = ref packetRingBuffer.AcquireReadBuffer(FileTransferConfiguration.RINGBUFFER_TIMEOUT);
                     if (packet == null)
                     {
                         Logger.LogInfo($"Ring Buffer timeout");
@@ -312,7 +312,7 @@ namespace McfSdkLib.Session.IO.FileTransfer
                     {
                         break;
                     }
-                    ref ContinuityPacket packet = ref packetRingBuffer.AcquireWriteBuffer(1000);
+                    ref ContinuityPacket packet = ref packetRingBuffer.AcquireWriteBuffer(FileTransferConfiguration.RINGBUFFER_TIMEOUT);
                     if (packet != null)
                     {
                         try
@@ -366,12 +366,12 @@ namespace McfSdkLib.Session.IO.FileTransfer
                         }
                     }
                 }
-                bool flag;
-                this.decryptionAndWriterRunnerEnded.TryGetValue(id, out flag);
-                if (!flag)
+                bool writerEnded;
+                this.decryptionAndWriterRunnerEnded.TryGetValue(id, out writerEnded);
+                if (!writerEnded)
                 {
                     //send EOS if writer is still waiting
-                    ref ContinuityPacket packet = ref packetRingBuffer.AcquireWriteBuffer(1000);
+                    ref ContinuityPacket packet = ref packetRingBuffer.AcquireWriteBuffer(FileTransferConfiguration.RINGBUFFER_TIMEOUT);
                     if (packet != null)
                     {
                         packet.Payload = FileTransferConfiguration.PACKET_EOS;
