@@ -176,7 +176,6 @@ namespace McfSdkLib.Core
         }
 
         // Raise the BluetoothConnectivityStatusChanged event
-        // Step 1 for bluetooth connection flow
         private void NotifyBluetoothStatusChanged(ConnectivityStatus status)
         {
             BluetoothConnectivityStatusChanged?.Invoke(this, new ConnectivityStatusEventArgs { Status = status });
