@@ -191,17 +191,17 @@ namespace McfSdkLib.Core
         private void CreateConnectivityStatusCheck()
         {
             NetworkAddressChanged += NetworkStatusChanged;
-            UpdateConnectivityStatusAsync();
+            UpdateConnectivityStatus();
         }
 
         // Callback when network is changed
         private void NetworkStatusChanged(object sender, EventArgs e)
         {
             Logger.LogInfo("Network status changed.");
-            UpdateConnectivityStatusAsync();
+            UpdateConnectivityStatus();
         }
 
-        private void UpdateConnectivityStatusAsync()
+        private void UpdateConnectivityStatus()
         {
             ConnectivityStatus newWifiStatus = GetWifiConnectivityStatus();
             ConnectivityStatus newEthernetStatus = GetEthernetConnectivityStatus();
