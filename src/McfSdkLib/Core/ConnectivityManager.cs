@@ -445,9 +445,8 @@ namespace McfSdkLib.Core
         }
 
         // Wait until the Core process exits, then notify that Core is down
-        private void MonitorProcessExit(object obj, CancellationToken token)
+        private void MonitorProcessExit(Process process, CancellationToken token)
         {
-            Process process = (Process)obj;
             Logger.LogDebug("[+]");
             // Mono's WaitForExit returns at once for a process this one did not start: poll HasExited instead, until
             // StopCoreMonitor (else a monitor of an earlier Initialize would take the core of a later one down)
