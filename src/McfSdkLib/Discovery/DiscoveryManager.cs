@@ -304,9 +304,9 @@ namespace McfSdkLib.Discovery
                 return (int)result;
             }
 
-            // convert device id to a masked bluetooth mac address
-            string maskedBluetoothMac = this.Context.DeviceHelper.GetBluetoothMac(deviceId);
-            result = core.CheckApStatus(maskedBluetoothMac);
+            // convert device id to its bluetooth mac address
+            string bluetoothMac = this.Context.DeviceHelper.GetBluetoothMac(deviceId);
+            result = core.CheckApStatus(bluetoothMac);
             Logger.LogInfo(result.ToLongString());
             Logger.LogDebug("[-]");
             return (int)result;
@@ -424,9 +424,9 @@ namespace McfSdkLib.Discovery
             ErrorCode result = this.CheckCoreConnectivityPreConditions();
             if (result.Succeeded())
             {
-                // convert device id to a masked bluetooth mac address
-                string maskedBluetoothMac = this.Context.DeviceHelper.GetBluetoothMac(deviceId);
-                result = core.CheckVersion(maskedBluetoothMac);
+                // convert device id to its bluetooth mac address
+                string bluetoothMac = this.Context.DeviceHelper.GetBluetoothMac(deviceId);
+                result = core.CheckVersion(bluetoothMac);
                 Logger.LogInfo(result.ToLongString());
             }
 
