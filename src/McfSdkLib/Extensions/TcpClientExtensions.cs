@@ -14,13 +14,13 @@ namespace McfSdkLib.Extensions
             }
 
             var optimized = socket.NoDelay ? "LowDelay" : "MaxThroughput";
-            var timeswap = DateTime.UtcNow.Subtract(new DateTime(1970, 1, 1)).TotalMilliseconds;
+            var timestamp = DateTime.UtcNow.Subtract(new DateTime(1970, 1, 1)).TotalMilliseconds;
             var localIp = ((IPEndPoint)socket.Client?.LocalEndPoint)?.Address.ToString() ?? "-1";
             var localPort = ((IPEndPoint)socket.Client?.LocalEndPoint)?.Port ?? -1;
             var remoteIp = ((IPEndPoint)socket.Client?.RemoteEndPoint)?.Address.ToString() ?? "-1";
             var remotePort = ((IPEndPoint)socket.Client?.RemoteEndPoint)?.Port ?? -1;
 
-            return $"Package ID: {messageId} {{{{[I={messageId};T={timeswap};O={optimized};EP={localIp}:{localPort}-{remoteIp}:{remotePort}]}}}}";
+            return $"Package ID: {messageId} {{{{[I={messageId};T={timestamp};O={optimized};EP={localIp}:{localPort}-{remoteIp}:{remotePort}]}}}}";
         }
     }
 }
