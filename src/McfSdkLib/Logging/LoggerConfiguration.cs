@@ -116,7 +116,7 @@ namespace McfSdkLib.Logging
                 return false;
             }
 
-            if (IsSameVersionFromCurrent(configFile))
+            if (IsDifferentVersionFromCurrent(configFile))
             {
                 return true;
             }
@@ -124,7 +124,7 @@ namespace McfSdkLib.Logging
             return false;
         }
 
-        private bool IsSameVersionFromCurrent(string configFile)
+        private bool IsDifferentVersionFromCurrent(string configFile)
         {
             var previousConfiguration = JsonSerializer.Deserialize<CommonLoggerConfigurationFile>(File.ReadAllText(configFile));
             return !string.Equals(previousConfiguration.ApplicationName, ConfigurationFile.ApplicationName);
