@@ -32,7 +32,7 @@ namespace McfSdkLib.Logging
 
                 if (string.IsNullOrEmpty(packageName))
                 {
-                    packageName = "QUAVILORELECTRONICSCoLtd.QuavilorContinuityService_wyx1vj98g3asy";
+                    packageName = PackageName;
                 }
 
                 string userAppData = GetAppDataPath();
@@ -87,7 +87,7 @@ namespace McfSdkLib.Logging
             {
                 // Handle the case when the access is denied. Possible scenario of UnauthorizedAccessException can occur due to 
                 // inconsistency between package name and MCF gateway
-                LoggerConfiguration.PackageName = "QUAVILORELECTRONICSCoLtd.QuavilorContinuityService_wyx1vj98g3asy";
+                LoggerConfiguration.PackageName = PackageName;
                 LoggerConfiguration.InstantiateJsonFile();
             }
         }

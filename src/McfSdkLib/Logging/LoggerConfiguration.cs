@@ -4,6 +4,7 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text.Json;
+using McfSdkLib.Core;
 using McfSdkLib.Models.Enums;
 
 namespace McfSdkLib.Logging
@@ -37,7 +38,7 @@ namespace McfSdkLib.Logging
             var sdkVersion = GetSdkVersion();
             string applicationName = string.IsNullOrEmpty(sdkVersion) ? "MCFSDK" : "MCFSDK " + sdkVersion;
 
-            if (string.IsNullOrEmpty(PackageName) || PackageName == "QUAVILORELECTRONICSCoLtd.QuavilorContinuityService_wyx1vj98g3asy")
+            if (string.IsNullOrEmpty(PackageName) || PackageName == CoreProperties.PackageName)
             {
                 return applicationName;
             }
