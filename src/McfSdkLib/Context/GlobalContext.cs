@@ -33,7 +33,7 @@ namespace McfSdkLib.Context
         internal int AppIdNumber => (int)AppId;
         internal IMcfCore Core { get; set; }
 
-        internal Support.DeviceMap DeviceHelper
+        internal DeviceMap DeviceHelper
         {
             get; set;
         }
