@@ -75,8 +75,8 @@ namespace McfSdkLib.Common
 
         private ErrorCode CheckParametersNull(string member, params object[] parameters)
         {
-            bool resultIsNull = parameters.Any(parameter => parameter == null);
-            if (resultIsNull)
+            bool hasNullParameter = parameters.Any(parameter => parameter == null);
+            if (hasNullParameter)
             {
                 ErrorCode result = commonErrors.IllegalArgumentError;
                 Logger.LogError(result.ToLongString(), FileName(), member, LineNumber());
