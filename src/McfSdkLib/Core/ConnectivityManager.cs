@@ -176,7 +176,6 @@ namespace McfSdkLib.Core
         }
 
         // Raise the BluetoothConnectivityStatusChanged event
-        // Step 1 for bluetooth connection flow
         private void NotifyBluetoothStatusChanged(ConnectivityStatus status)
         {
             BluetoothConnectivityStatusChanged?.Invoke(this, new ConnectivityStatusEventArgs { Status = status });
@@ -192,17 +191,17 @@ namespace McfSdkLib.Core
         private void CreateConnectivityStatusCheck()
         {
             NetworkAddressChanged += NetworkStatusChanged;
-            UpdateConnectivityStatusAsync();
+            UpdateConnectivityStatus();
         }
 
         // Callback when network is changed
         private void NetworkStatusChanged(object sender, EventArgs e)
         {
             Logger.LogInfo("Network status changed.");
-            UpdateConnectivityStatusAsync();
+            UpdateConnectivityStatus();
         }
 
-        private void UpdateConnectivityStatusAsync()
+        private void UpdateConnectivityStatus()
         {
             ConnectivityStatus newWifiStatus = GetWifiConnectivityStatus();
             ConnectivityStatus newEthernetStatus = GetEthernetConnectivityStatus();
@@ -446,9 +445,8 @@ namespace McfSdkLib.Core
         }
 
         // Wait until the Core process exits, then notify that Core is down
-        private void MonitorProcessExit(object obj, CancellationToken token)
+        private void MonitorProcessExit(Process process, CancellationToken token)
         {
-            Process process = (Process)obj;
             Logger.LogDebug("[+]");
             // Mono's WaitForExit returns at once for a process this one did not start: poll HasExited instead, until
             // StopCoreMonitor (else a monitor of an earlier Initialize would take the core of a later one down)

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text.Json;
+using McfSdkLib.Core;
 using McfSdkLib.Models.Enums;
 
 namespace McfSdkLib.Logging
@@ -37,7 +38,7 @@ namespace McfSdkLib.Logging
             var sdkVersion = GetSdkVersion();
             string applicationName = string.IsNullOrEmpty(sdkVersion) ? "MCFSDK" : "MCFSDK " + sdkVersion;
 
-            if (string.IsNullOrEmpty(PackageName) || PackageName == "QUAVILORELECTRONICSCoLtd.QuavilorContinuityService_wyx1vj98g3asy")
+            if (string.IsNullOrEmpty(PackageName) || PackageName == CoreProperties.PackageName)
             {
                 return applicationName;
             }
@@ -116,7 +117,7 @@ namespace McfSdkLib.Logging
                 return false;
             }
 
-            if (IsSameVersionFromCurrent(configFile))
+            if (IsDifferentVersionFromCurrent(configFile))
             {
                 return true;
             }
@@ -124,7 +125,7 @@ namespace McfSdkLib.Logging
             return false;
         }
 
-        private bool IsSameVersionFromCurrent(string configFile)
+        private bool IsDifferentVersionFromCurrent(string configFile)
         {
             var previousConfiguration = JsonSerializer.Deserialize<CommonLoggerConfigurationFile>(File.ReadAllText(configFile));
             return !string.Equals(previousConfiguration.ApplicationName, ConfigurationFile.ApplicationName);
