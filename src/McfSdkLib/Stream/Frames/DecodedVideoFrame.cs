@@ -14,7 +14,7 @@ namespace McfSdkLib.Stream.Frames
 
         private int length;
 
-        public DecodedVideoFrame(System.IntPtr dataPointer, int length)
+        public DecodedVideoFrame(IntPtr dataPointer, int length)
         {
             this.dataPointer = dataPointer;
             this.length = length;

@@ -22,7 +22,7 @@ namespace McfSdkLib.Stream.Server
         private StreamingConfigureOption streamConfiguration;
         private CodecOption codecOption;
         private Connection connection;
-        private CommonValidator validator = new McfSdkLib.Common.CommonValidator(new StreamServerCommonErrors());
+        private CommonValidator validator = new CommonValidator(new StreamServerCommonErrors());
         private int streamingPort = 8086;
         private StreamServerStatus currentState = StreamServerStatus.Closed;
 
@@ -194,7 +194,7 @@ namespace McfSdkLib.Stream.Server
             var streamInfoPacket = new StreamInfoPacket
             {
                 ConfigureOption = this.streamConfiguration,
-                EnableOption = Session.Packet.Streaming.EnableOptionType.Both,
+                EnableOption = EnableOptionType.Both,
                 CodecOption = this.codecOption,
                 Port = streamingPort
             };
