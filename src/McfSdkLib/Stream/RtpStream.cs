@@ -202,7 +202,7 @@ namespace McfSdkLib.Stream
             // state before the setup function may be called. So in that case we wait and after the connect state makes its way
             // here, continue with the setup.
             int error = streamClient.Setup(setupAudio, setupVideo);
-            if (error == 104011 && streamClient.GetCurrentState() == (int)RtpStatus.Wait)
+            if (error == (int)ErrorCode.StreamClientWrongState && streamClient.GetCurrentState() == (int)RtpStatus.Wait)
             {
                 waitingForSetup = true;
                 waitingSetup = (setupAudio, setupVideo);
@@ -294,7 +294,7 @@ namespace McfSdkLib.Stream
         internal ErrorCode ServerStatusChanged(ServerStatusPacket serverStatusPacket)
         {
             Logger.LogWarn($"Server status : {serverStatusPacket.StatusCode}.");
-            if (3000 == serverStatusPacket.StatusCode)
+            if ((int)StreamServerStatus.Closed == serverStatusPacket.StatusCode)
             {
                 StopAsync(ErrorCode.StreamClientStatusServerStopped);
                 return ErrorCode.StreamClientStatusServerStopped;

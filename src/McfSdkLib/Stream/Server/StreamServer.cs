@@ -206,7 +206,7 @@ namespace McfSdkLib.Stream.Server
         {
             var serverStatusPacket = new ServerStatusPacket 
             { 
-                StatusCode = 3000, 
+                StatusCode = (int)StreamServerStatus.Closed, 
             };
 
             this.connection.LowDelay.SendStreamingCommand(serverStatusPacket, this.connection.Context.SessionKey);
