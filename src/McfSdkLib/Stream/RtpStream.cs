@@ -280,8 +280,7 @@ namespace McfSdkLib.Stream
         public ErrorCode Play(bool videoTrack = true, bool audioTrack = true)
         {
             Logger.LogWarn("Public API: Play()");
-            var result = streamClient.Play(videoTrack, audioTrack);
-            return (ErrorCode)result;
+            return (ErrorCode)streamClient.Play(videoTrack, audioTrack);
         }
 
         public ErrorCode Stop()
