@@ -175,13 +175,13 @@ namespace McfSdkLib.Models
 
         private static string GetMyMachineName()
         {
-            string stringValue = string.Empty;
+            string machineName = string.Empty;
             try
             {
-                stringValue = Environment.MachineName.ToString();
+                machineName = Environment.MachineName.ToString();
             }
             catch (Exception) { }
-            return stringValue;
+            return machineName;
         }
     }
 }
