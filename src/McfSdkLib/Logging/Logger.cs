@@ -7,6 +7,7 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using CommonLoggerSDK;
 using CommonLoggerSDK.Core;
+using McfSdkLib.Core;
 using McfSdkLib.Models.Enums;
 using static McfSdkLib.Core.CoreProperties;
 
@@ -32,7 +33,7 @@ namespace McfSdkLib.Logging
 
                 if (string.IsNullOrEmpty(packageName))
                 {
-                    packageName = PackageName;
+                    packageName = CoreProperties.PackageName;
                 }
 
                 string userAppData = GetAppDataPath();
@@ -87,7 +88,7 @@ namespace McfSdkLib.Logging
             {
                 // Handle the case when the access is denied. Possible scenario of UnauthorizedAccessException can occur due to 
                 // inconsistency between package name and MCF gateway
-                LoggerConfiguration.PackageName = PackageName;
+                LoggerConfiguration.PackageName = CoreProperties.PackageName;
                 LoggerConfiguration.InstantiateJsonFile();
             }
         }
